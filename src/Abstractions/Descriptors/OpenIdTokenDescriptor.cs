@@ -1,0 +1,11 @@
+using OpenIddict.Abstractions;
+
+namespace Dalrazo.OpenId.Abstractions.Descriptors;
+
+/// <summary>
+/// Adds the session identifier so tokens can be found and revoked per session.
+/// </summary>
+public class OpenIdTokenDescriptor : OpenIddictTokenDescriptor
+{
+    public string? SessionId { get; set; }
+}
