@@ -1,7 +1,6 @@
 using Microsoft.IdentityModel.Tokens;
 using Dalrazo.Identity.Modelos.Dominio;
 using Dalrazo.Modelos;
-using Dalrazo.OpenId.Modelos.Dtos.Outputs;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;

@@ -1,6 +1,5 @@
 using Dalrazo.Identity.Modelos.Dominio;
 using Dalrazo.Modelos;
-using Dalrazo.OpenId.Modelos.Dtos.Outputs;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

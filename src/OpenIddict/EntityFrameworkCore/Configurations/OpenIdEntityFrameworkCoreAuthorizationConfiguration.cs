@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Dalrazo.Configuraciones.ConfiguracionesContextoBd;
+using static Dalrazo.Configuraciones.ConfiguracionesContextoBd;
 using Dalrazo.EF.Extensiones;
 using Dalrazo.Identity.Modelos;
 using Dalrazo.OpenId.Modelos;

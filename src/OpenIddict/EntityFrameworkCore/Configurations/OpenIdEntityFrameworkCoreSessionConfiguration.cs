@@ -1,7 +1,7 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Dalrazo.Configuraciones.ConfiguracionesContextoBd.OpcionesContextoBd;
+using static Dalrazo.Configuraciones.ConfiguracionesContextoBd.OpcionesContextoBd;
 using Dalrazo.EF.Extensiones;
 using Dalrazo.OpenId.Modelos.Dominio;
 

@@ -1,6 +1,5 @@
 using OpenIddict.EntityFrameworkCore.Models;
-using Dalrazo.OpenId.OpenIddict.Abstractions;
-using Dalrazo.OpenId.OpenIddict.Abstractions.Primitives;
+using Dalrazo.OpenId.Modelos.Dominio;
 
 namespace Dalrazo.OpenId.OpenIddict.EntityFrameworkCore.Models
 {

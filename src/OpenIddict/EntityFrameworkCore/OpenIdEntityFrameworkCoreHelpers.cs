@@ -1,9 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Dalrazo.OpenId.EntityFrameworkCore.Configurations;
-using Dalrazo.OpenId.EntityFrameworkCore.Models;
+using Dalrazo.OpenId.OpenIddict.EntityFrameworkCore.Configurations;
+using Dalrazo.OpenId.OpenIddict.EntityFrameworkCore.Models;
+using Dalrazo.OpenId.Modelos.Dominio;
+using static Dalrazo.Configuraciones.ConfiguracionesContextoBd;
 
-namespace Dalrazo.OpenId.EntityFrameworkCore
+namespace Dalrazo.OpenId.OpenIddict.EntityFrameworkCore
 {
 
     /// <summary>
@@ -94,6 +96,29 @@ namespace Dalrazo.OpenId.EntityFrameworkCore
                 .ApplyConfiguration(new OpenIdEntityFrameworkCoreScopeConfiguration<TScope, TKey>(tablePrefix, squema))
                 .ApplyConfiguration(new OpenIdEntityFrameworkCoreSessionConfiguration<TSession, TApplication, TAuthorization, TToken, TKey>(tablePrefix, squema))
                 .ApplyConfiguration(new OpenIdEntityFrameworkCoreTokenConfiguration<TToken, TApplication, TAuthorization, TSession, TKey>(tablePrefix, squema));
+        }
+
+        /// <summary>
+        /// Registers the <typeparamref name="TUser"/> entities of the OpenId model: applications,
+        /// authorizations, authorization scopes, sessions and tokens.
+        /// </summary>
+        /// <param name="builder">The <see cref="ModelBuilder"/> to register the entities in.</param>
+        /// <param name="tipoBd">The database engine, which picks the column types.</param>
+        /// <returns>The <see cref="ModelBuilder"/> that can be used to further configure the model.</returns>
+        public static ModelBuilder UseOpenId<TUser>(
+            this ModelBuilder builder, OpcionesContextoBd.TipoBd tipoBd, string? tablePrefix = null, string? squema = null)
+            where TUser : OpenIdUser<TUser>
+        {
+            if (builder == null)
+            {
+                throw new ArgumentNullException(nameof(builder));
+            }
+
+            return builder.ApplyConfiguration(new OpenIdEntityFrameworkCoreApplicationConfiguration<TUser>(tipoBd, tablePrefix, squema))
+                .ApplyConfiguration(new OpenIdEntityFrameworkCoreAuthorizationConfiguration<TUser>(tipoBd, tablePrefix, squema))
+                .ApplyConfiguration(new OpenIdEntityFrameworkCoreAuthorizationScopeConfiguration<TUser>(tipoBd, tablePrefix, squema))
+                .ApplyConfiguration(new OpenIdEntityFrameworkCoreSessionConfiguration<TUser>(tipoBd, tablePrefix, squema))
+                .ApplyConfiguration(new OpenIdEntityFrameworkCoreTokenConfiguration<TUser>(tipoBd, tablePrefix, squema));
         }
     }
 }
