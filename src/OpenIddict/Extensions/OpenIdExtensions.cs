@@ -868,13 +868,13 @@ public static class OpenIdExtensions
 				SessionId = sid
 			};
 
-			var status = string.Equals(context.TokenType, OpenIddictConstants.TokenTypeHints.DeviceCode, StringComparison.Ordinal) ?
+			var status = string.Equals(context.TokenType, OpenIddictConstants.TokenTypeIdentifiers.Private.DeviceCode, StringComparison.Ordinal) ?
 				OpenIdConstants.TokenStatuses.Inactive :
 				Modelos.Dominio.OpenIdConstants.TokenStatuses.Valid;
 			descriptor.Status = status;
 
-			var subject = string.Equals(context.TokenType, OpenIddictConstants.TokenTypeHints.DeviceCode, StringComparison.Ordinal) ||
-				string.Equals(context.TokenType, OpenIddictConstants.TokenTypeHints.UserCode, StringComparison.Ordinal) ?
+			var subject = string.Equals(context.TokenType, OpenIddictConstants.TokenTypeIdentifiers.Private.DeviceCode, StringComparison.Ordinal) ||
+				string.Equals(context.TokenType, OpenIddictConstants.TokenTypeIdentifiers.Private.UserCode, StringComparison.Ordinal) ?
 				null :
 				context.Principal.GetClaim(OpenIddictConstants.Claims.Subject)!;
 			descriptor.Subject = subject;

@@ -2,8 +2,7 @@ using System;
 using System.ComponentModel;
 using Quartz;
 using Quartz.Impl;
-using Quartz.Simpl;
-using Dalrazo.OpenId.Quartz;
+using Dalrazo.OpenId.OpenIddict.Quartz;
 
 namespace Microsoft.Extensions.DependencyInjection;
 
@@ -60,7 +59,7 @@ public sealed class OpenIdQuartzBuilder
         // invalid value never reaches the registered configuration.
         if (lifespan < TimeSpan.FromMinutes(10))
         {
-            throw new ArgumentOutOfRangeException(nameof(lifespan), Dalrazo.OpenId.Abstractions.Resources.ID0280);
+            throw new ArgumentOutOfRangeException(nameof(lifespan), Dalrazo.OpenId.OpenIddict.Abstractions.Resources.ID0280);
         }
 
         // The lifespan is captured by the delegate and applied when the options are first

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Options;
 using Quartz;
 using OpenIddict.Core;
 using OpenIddict.Quartz;
-using Dalrazo.OpenId.Quartz;
+using Dalrazo.OpenId.OpenIddict.Quartz;
 
 namespace Microsoft.Extensions.DependencyInjection;
 
@@ -34,7 +34,7 @@ public static class OpenIdQuartzExtensions
         builder.Services.TryAddTransient<OpenIddictQuartzJob>();
         // TryAddEnumerable skips an identical implementation already registered, so calling
         // UseQuartz twice does not schedule the jobs twice.
-        builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IConfigureOptions<QuartzOptions>, OpenIdQuartzConfiguration>());
+        builder.Services.AddQuartz(new OpenIdQuartzConfiguration().Configure);
         builder.Services.TryAddEnumerable(ServiceDescriptor.Singleton<IPostConfigureOptions<OpenIddictQuartzOptions>, OpenIddict.Quartz.OpenIddictQuartzConfiguration>());
 
         // The builder wraps the same service collection, so options set through it land in the

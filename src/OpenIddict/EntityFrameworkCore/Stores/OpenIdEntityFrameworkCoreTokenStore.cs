@@ -1,4 +1,17 @@
-using ISession = Dalrazo.Identity.Abstracciones.Seguridad.ISession;
+using System.Collections.Immutable;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using OpenIddict.Abstractions;
+using Dalrazo.Bd.Servicios;
+using Dalrazo.Identity.Modelos.Dominio;
+using Dalrazo.OpenId.Brokers.BasesDeDatos;
+using Dalrazo.OpenId.Modelos.Dominio;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Stores;
+using Dalrazo.OpenId.OpenIddict.Extensions;
+using Dalrazo.Utilidades;
+using static OpenIddict.Abstractions.OpenIddictExceptions;
+using OpenIdResources = Dalrazo.OpenId.OpenIddict.Abstractions.Resources;
 
 namespace Dalrazo.OpenId.OpenIddict.EntityFrameworkCore.Stores;
 

@@ -1,6 +1,6 @@
 using OpenIddict.Abstractions;
 
-namespace Dalrazo.OpenId.Abstractions.Descriptors;
+namespace Dalrazo.OpenId.OpenIddict.Abstractions.Descriptors;
 /// <summary>
 /// Adds the owning session's identifier so authorizations can be looked up and revoked by session.
 /// </summary>

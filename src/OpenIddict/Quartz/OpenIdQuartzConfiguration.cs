@@ -2,22 +2,19 @@ using System.ComponentModel;
 using Microsoft.Extensions.Options;
 using OpenIddict.Abstractions;
 using Quartz;
-using Dalrazo.OpenId.Abstractions;
+using Dalrazo.OpenId.OpenIddict.Abstractions;
 
-namespace Dalrazo.OpenId.Quartz
+namespace Dalrazo.OpenId.OpenIddict.Quartz
 {
     /// <summary>
-    /// Configuration Quartz
+    /// Configuration Quartz: adds the job and its trigger to the Quartz builder (Quartz 4 keeps
+    /// jobs and triggers in the builder, not in QuartzOptions).
     /// </summary>
-    /// <param name="provider"></param>
     /// <exception cref="ArgumentNullException"></exception>
-    /// <exception cref="InvalidOperationException"></exception>
     [EditorBrowsable(EditorBrowsableState.Advanced)]
-    public sealed class OpenIdQuartzConfiguration(IServiceProvider provider) : IConfigureOptions<QuartzOptions>
+    public sealed class OpenIdQuartzConfiguration
     {
-        private readonly IServiceProvider _provider = provider ?? throw new ArgumentNullException(nameof(provider));
-
-        public void Configure(QuartzOptions options)
+        public void Configure(IQuartzBuilder options)
         {
             if (options is null)
             {
@@ -39,8 +36,8 @@ namespace Dalrazo.OpenId.Quartz
                     .ForJob(OpenIdQuartzJob.Identity)
                     .WithIdentity(Resources.ID8004, Resources.ID8005)
                     .WithDescription(Resources.ID8002)
-                    .StartAt(DateBuilder.FutureDate(new Random().Next(1, 10), IntervalUnit.Minute))
-                    .WithSimpleSchedule(builder => builder.WithIntervalInHours(1).RepeatForever());
+                    .StartAt(DateTimeOffset.UtcNow.AddMinutes(new Random().Next(1, 10)))
+                    .WithSimpleSchedule(builder => builder.WithInterval(TimeSpan.FromHours(1)).RepeatForever());
             });
         }
     }

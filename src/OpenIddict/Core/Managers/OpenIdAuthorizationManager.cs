@@ -5,13 +5,13 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using OpenIddict.Abstractions;
 using OpenIddict.Core;
-using Dalrazo.OpenId.Abstractions;
-using Dalrazo.OpenId.Abstractions.Cache;
-using Dalrazo.OpenId.Abstractions.Descriptors;
-using Dalrazo.OpenId.Abstractions.Managers;
-using Dalrazo.OpenId.Abstractions.Stores;
+using Dalrazo.OpenId.OpenIddict.Abstractions;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Cache;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Descriptors;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Managers;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Stores;
 
-namespace Dalrazo.OpenId.Core.Managers
+namespace Dalrazo.OpenId.OpenIddict.Core.Managers
 {
     /// <summary>
     /// Adds session-id lookup and copying on top of the OpenIddict authorization manager; the store

@@ -1,7 +1,7 @@
 using OpenIddict.Abstractions;
 using Quartz;
 
-namespace Dalrazo.OpenId.Quartz
+namespace Dalrazo.OpenId.OpenIddict.Quartz
 {
     /// <summary>
     /// Options for session pruning. By default pruning is on and keeps invalid or expired sessions

@@ -1,6 +1,6 @@
 using OpenIddict.Abstractions;
 
-namespace Dalrazo.OpenId.Abstractions.Descriptors;
+namespace Dalrazo.OpenId.OpenIddict.Abstractions.Descriptors;
 
 /// <summary>
 /// Adds the session identifier so tokens can be found and revoked per session.

@@ -4,9 +4,10 @@ using Microsoft.Extensions.Options;
 using OpenIddict.Abstractions;
 using OpenIddict.Quartz;
 using Quartz;
-using Dalrazo.OpenId.Abstractions;
+using Dalrazo.OpenId.OpenIddict.Abstractions;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Managers;
 
-namespace Dalrazo.OpenId.Quartz
+namespace Dalrazo.OpenId.OpenIddict.Quartz
 {
     /// <summary>
     /// Quartz will not run two executions of this job key at the same time, so an hourly run that
@@ -47,7 +48,7 @@ namespace Dalrazo.OpenId.Quartz
             _innerJob = new OpenIddictQuartzJob(openIddictOptions, provider);
         }
 
-        public async Task Execute(IJobExecutionContext context)
+        public async ValueTask Execute(IJobExecutionContext context, CancellationToken cancellationToken = default)
         {
             // Create a new list to store the unhandled exceptions that may occur
             // when trying to prune the different OpenIddict entities.
@@ -62,11 +63,26 @@ namespace Dalrazo.OpenId.Quartz
                 // Any failure from the inner job is caught and collected rather than thrown at
                 // once. This keeps room for further pruning steps to run before everything is
                 // rethrown together.
-                await _innerJob.Execute(context);
+                await _innerJob.Execute(context, cancellationToken);
             }
             catch (Exception ex)
             {
                 exceptions.Add(ex);
+            }
+
+            // Sessions are pruned here, as the session options of OpenIdQuartzOptions say.
+            var options = _openIdOptions.CurrentValue;
+            if (!options.DisableSessionPruning)
+            {
+                try
+                {
+                    await scope.ServiceProvider.GetRequiredService<IOpenIdSessionManager>()
+                        .PruneAsync(DateTimeOffset.UtcNow - options.MinimumSessionLifespan, cancellationToken);
+                }
+                catch (Exception ex)
+                {
+                    exceptions.Add(ex);
+                }
             }
 
             // Collect the failures that occurred during the principal pruning method.

@@ -2,18 +2,19 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using OpenIddict.Abstractions;
 using OpenIddict.Core;
-using Dalrazo.OpenId.Abstractions;
-using Dalrazo.OpenId.Abstractions.Cache;
-using Dalrazo.OpenId.Abstractions.Descriptors;
-using Dalrazo.OpenId.Abstractions.Managers;
-using Dalrazo.OpenId.Abstractions.Stores;
+using Dalrazo.OpenId.OpenIddict.Abstractions;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Cache;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Descriptors;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Managers;
+using Dalrazo.OpenId.OpenIddict.Abstractions.Stores;
 using System.Collections.Immutable;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Dalrazo.OpenId.Extensions;
+using Dalrazo.OpenId.OpenIddict.Extensions;
+using Dalrazo.OpenId.Modelos.Dominio;
 
-namespace Dalrazo.OpenId.Core.Managers;
+namespace Dalrazo.OpenId.OpenIddict.Core.Managers;
 
 /// <summary>
 /// Provides methods allowing to manage the sessions stored in the store.
@@ -482,6 +483,48 @@ public class OpenIdSessionManager<TSession> : IOpenIdSessionManager where TSessi
     }
 
     /// <summary>
+    /// Retrieves the date of the last activity associated with a session.
+    /// </summary>
+    /// <param name="session">The session.</param>
+    /// <param name="cancellationToken">The <see cref="CancellationToken"/> used to monitor asynchronous operations.</param>
+    /// <returns>A <see cref="ValueTask{TResult}"/> that can be used to monitor the asynchronous operation.</returns>
+    public virtual ValueTask<DateTimeOffset?> GetLastActivityAsync(TSession session, CancellationToken cancellationToken = default)
+    {
+        if (session is null)
+            throw new ArgumentNullException(nameof(session));
+
+        return Store.GetLastActivityAsync(session, cancellationToken);
+    }
+
+    /// <summary>
+    /// Retrieves the geolocation associated with a session.
+    /// </summary>
+    /// <param name="session">The session.</param>
+    /// <param name="cancellationToken">The <see cref="CancellationToken"/> used to monitor asynchronous operations.</param>
+    /// <returns>A <see cref="ValueTask{TResult}"/> that can be used to monitor the asynchronous operation.</returns>
+    public virtual async ValueTask<GeoLocation> GetGeoLocationAsync(TSession session, CancellationToken cancellationToken = default)
+    {
+        if (session is null)
+            throw new ArgumentNullException(nameof(session));
+
+        return await Store.GetGeoLocationAsync(session, cancellationToken) ?? new();
+    }
+
+    /// <summary>
+    /// Retrieves the user agent associated with a session.
+    /// </summary>
+    /// <param name="session">The session.</param>
+    /// <param name="cancellationToken">The <see cref="CancellationToken"/> used to monitor asynchronous operations.</param>
+    /// <returns>A <see cref="ValueTask{TResult}"/> that can be used to monitor the asynchronous operation.</returns>
+    public virtual ValueTask<string?> GetUserAgentAsync(TSession session, CancellationToken cancellationToken = default)
+    {
+        if (session is null)
+            throw new ArgumentNullException(nameof(session));
+
+        return Store.GetUserAgentAsync(session, cancellationToken);
+    }
+
+    /// <summary>
     /// Determines whether an session has the specified status.
     /// </summary>
     /// <param name="session">The session.</param>
@@ -579,6 +622,9 @@ public class OpenIdSessionManager<TSession> : IOpenIdSessionManager where TSessi
         await Store.SetProviderNameAsync(session, descriptor.ProviderName, cancellationToken);
         await Store.SetProviderSessionIdAsync(session, descriptor.ProviderSessionId, cancellationToken);
         await Store.SetApplicationIdAsync(session, descriptor.ApplicationId, cancellationToken);
+        await Store.SetGeoLocationAsync(session, descriptor.GeoLocation, cancellationToken);
+        await Store.SetUserAgentAsync(session, descriptor.UserAgent, cancellationToken);
+        await Store.SetLastActivityAsync(session, descriptor.LastActivity, cancellationToken);
     }
 
     /// <summary>
@@ -604,6 +650,9 @@ public class OpenIdSessionManager<TSession> : IOpenIdSessionManager where TSessi
         descriptor.Subject = await Store.GetSubjectAsync(session, cancellationToken);
         descriptor.ProviderName = await Store.GetProviderNameAsync(session, cancellationToken);
         descriptor.ProviderSessionId = await Store.GetProviderSessionIdAsync(session, cancellationToken);
+        descriptor.GeoLocation = await Store.GetGeoLocationAsync(session, cancellationToken) ?? new();
+        descriptor.UserAgent = await Store.GetUserAgentAsync(session, cancellationToken);
+        descriptor.LastActivity = await Store.GetLastActivityAsync(session, cancellationToken);
     }
 
     /// <summary>
@@ -996,6 +1045,18 @@ public class OpenIdSessionManager<TSession> : IOpenIdSessionManager where TSessi
     /// <inheritdoc cref="GetProviderSessionIdAsync(TSession, CancellationToken)"/>
     ValueTask<string?> IOpenIdSessionManager.GetProviderSessionIdAsync(object session, CancellationToken cancellationToken)
         => GetProviderSessionIdAsync((TSession)session, cancellationToken);
+
+    /// <inheritdoc cref="GetLastActivityAsync(TSession, CancellationToken)"/>
+    ValueTask<DateTimeOffset?> IOpenIdSessionManager.GetLastActivityAsync(object session, CancellationToken cancellationToken)
+        => GetLastActivityAsync((TSession)session, cancellationToken);
+
+    /// <inheritdoc cref="GetGeoLocationAsync(TSession, CancellationToken)"/>
+    ValueTask<GeoLocation> IOpenIdSessionManager.GetGeoLocationAsync(object session, CancellationToken cancellationToken)
+        => GetGeoLocationAsync((TSession)session, cancellationToken);
+
+    /// <inheritdoc cref="GetUserAgentAsync(TSession, CancellationToken)"/>
+    ValueTask<string> IOpenIdSessionManager.GetUserAgentAsync(object session, CancellationToken cancellationToken)
+        => GetUserAgentAsync((TSession)session, cancellationToken)!;
 
     /// <inheritdoc cref="HasStatusAsync(TSession, string, CancellationToken)"/>
     ValueTask<bool> IOpenIdSessionManager.HasStatusAsync(object session, string status, CancellationToken cancellationToken)

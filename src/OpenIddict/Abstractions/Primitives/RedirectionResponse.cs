@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace Dalrazo.OpenId.Abstractions.Primitives;
+namespace Dalrazo.OpenId.OpenIddict.Abstractions.Primitives;
 /// <summary>
 /// Payload that tells the client where to navigate next, serialized as redirectUri.
 /// </summary>
@@ -15,9 +15,9 @@ public class RedirectionResponse
     /// Factory shorthand for the constructor. It adds no checks, so the URI is stored exactly as
     /// given.
     /// </summary>
-    public static RedirectionResponse Create(string redirectUri)
+    public static RedirectionResponse Create(string uri)
     {
-        return new RedirectionResponse(redirectUri);
+        return new RedirectionResponse(uri);
     }
 
     [JsonPropertyName("redirectUri")]

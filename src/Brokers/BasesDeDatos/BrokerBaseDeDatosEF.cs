@@ -1,0 +1,109 @@
+using Dalrazo.Identity.Modelos.Dominio;
+using Dalrazo.OpenId.Modelos.Dominio;
+using Microsoft.EntityFrameworkCore;
+
+namespace Dalrazo.OpenId.Brokers.BasesDeDatos;
+
+/// <summary>
+/// Broker de base de datos de OpenId sobre el contexto EF del anfitrión. Cada escritura se guarda
+/// en el acto; la unidad de trabajo (<see cref="Dalrazo.Bd.Servicios.IUnidadDeTrabajo"/>) es la que
+/// agrupa varias en una transacción.
+/// </summary>
+public class BrokerBaseDeDatosEF<TContext, TUser> : Dalrazo.Identity.Brokers.BasesDeDatos.BrokerBaseDeDatosEF<TContext, TUser>,
+	IBrokerBaseDeDatos<TUser>
+	where TContext : DbContext where TUser : User<TUser>
+{
+	public BrokerBaseDeDatosEF(TContext p_contexto) : base(p_contexto)
+	{
+	}
+
+	public IQueryable<Application<TUser>> Applications => Contexto.Set<Application<TUser>>();
+
+	public Task<Application<TUser>> InsertApplicationAsync(Application<TUser> application, CancellationToken cancellationToken = default)
+		=> InsertaAsync(application, cancellationToken);
+
+	public Task<Application<TUser>> UpdateApplicationAsync(Application<TUser> application, string concurrencyToken, CancellationToken cancellationToken = default)
+		=> ActualizaAsync(application, concurrencyToken, cancellationToken);
+
+	public Task<Application<TUser>> DeleteApplicationAsync(Application<TUser> application, CancellationToken cancellationToken = default)
+		=> EliminaAsync(application, cancellationToken);
+
+	public IQueryable<Authorization<TUser>> Authorizations => Contexto.Set<Authorization<TUser>>();
+
+	public Task<Authorization<TUser>> InsertAuthorizationAsync(Authorization<TUser> authorization, CancellationToken cancellationToken = default)
+		=> InsertaAsync(authorization, cancellationToken);
+
+	public Task<Authorization<TUser>> UpdateAuthorizationAsync(Authorization<TUser> authorization, string concurrencyToken, CancellationToken cancellationToken = default)
+		=> ActualizaAsync(authorization, concurrencyToken, cancellationToken);
+
+	public Task<Authorization<TUser>> DeleteAuthorizationAsync(Authorization<TUser> authorization, CancellationToken cancellationToken = default)
+		=> EliminaAsync(authorization, cancellationToken);
+
+	public IQueryable<AuthorizationScope<TUser>> AuthorizationScopes => Contexto.Set<AuthorizationScope<TUser>>();
+
+	public Task<AuthorizationScope<TUser>> InsertAuthorizationScopeAsync(AuthorizationScope<TUser> authorizationScope, CancellationToken cancellationToken = default)
+		=> InsertaAsync(authorizationScope, cancellationToken);
+
+	public Task<AuthorizationScope<TUser>> UpdateAuthorizationScopeAsync(AuthorizationScope<TUser> authorizationScope, CancellationToken cancellationToken = default)
+		=> ActualizaAsync(authorizationScope, null, cancellationToken);
+
+	public Task<AuthorizationScope<TUser>> DeleteAuthorizationScopeAsync(AuthorizationScope<TUser> authorizationScope, CancellationToken cancellationToken = default)
+		=> EliminaAsync(authorizationScope, cancellationToken);
+
+	public IQueryable<Session<TUser>> Sessions => Contexto.Set<Session<TUser>>();
+
+	public Task<Session<TUser>> InsertSessionAsync(Session<TUser> session, CancellationToken cancellationToken = default)
+		=> InsertaAsync(session, cancellationToken);
+
+	public Task<Session<TUser>> UpdateSessionAsync(Session<TUser> session, string concurrencyToken, CancellationToken cancellationToken = default)
+		=> ActualizaAsync(session, concurrencyToken, cancellationToken);
+
+	public Task<Session<TUser>> DeleteSessionAsync(Session<TUser> session, CancellationToken cancellationToken = default)
+		=> EliminaAsync(session, cancellationToken);
+
+	public IQueryable<Token<TUser>> Tokens => Contexto.Set<Token<TUser>>();
+
+	public Task<Token<TUser>> InsertTokenAsync(Token<TUser> token, CancellationToken cancellationToken = default)
+		=> InsertaAsync(token, cancellationToken);
+
+	public Task<Token<TUser>> UpdateTokenAsync(Token<TUser> token, string concurrencyToken, CancellationToken cancellationToken = default)
+		=> ActualizaAsync(token, concurrencyToken, cancellationToken);
+
+	public Task<Token<TUser>> DeleteTokenAsync(Token<TUser> token, CancellationToken cancellationToken = default)
+		=> EliminaAsync(token, cancellationToken);
+
+	private async Task<T> InsertaAsync<T>(T p_entidad, CancellationToken p_cancellationToken) where T : class
+	{
+		Contexto.Add(p_entidad);
+		await Contexto.SaveChangesAsync(p_cancellationToken);
+		return p_entidad;
+	}
+
+	/// <summary>
+	/// Guarda la entidad comprobando en la base que su token de concurrencia sigue siendo
+	/// p_tokenConcurrencia (el valor anterior al que ya lleva); si otro lo cambió, EF lanza
+	/// <see cref="DbUpdateConcurrencyException"/>.
+	/// </summary>
+	private async Task<T> ActualizaAsync<T>(T p_entidad, string? p_tokenConcurrencia, CancellationToken p_cancellationToken) where T : class
+	{
+		var entrada = Contexto.Entry(p_entidad);
+		if (entrada.State == EntityState.Detached)
+		{
+			Contexto.Attach(p_entidad);
+		}
+		entrada.State = EntityState.Modified;
+		if (p_tokenConcurrencia != null)
+		{
+			entrada.Property("ConcurrencyToken").OriginalValue = p_tokenConcurrencia;
+		}
+		await Contexto.SaveChangesAsync(p_cancellationToken);
+		return p_entidad;
+	}
+
+	private async Task<T> EliminaAsync<T>(T p_entidad, CancellationToken p_cancellationToken) where T : class
+	{
+		Contexto.Remove(p_entidad);
+		await Contexto.SaveChangesAsync(p_cancellationToken);
+		return p_entidad;
+	}
+}
