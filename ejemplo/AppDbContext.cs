@@ -1,5 +1,5 @@
 using Dalrazo.Identity.Modelos;
-using Dalrazo.OpenId.OpenIddict.EntityFrameworkCore;
+using Dalrazo.Configuraciones;
 using Microsoft.EntityFrameworkCore;
 using static Dalrazo.Configuraciones.ConfiguracionesContextoBd;
 
@@ -17,6 +17,6 @@ public class AppDbContext : ContextoIdentity<AppUser>
 	protected override void OnModelCreating(ModelBuilder p_builder)
 	{
 		base.OnModelCreating(p_builder);
-		p_builder.UseOpenId<AppUser>(OpcionesContextoBd.TipoBd.PostgreSql);
+		p_builder.UsaOpenId<AppUser>(OpcionesContextoBd.TipoBd.PostgreSql);
 	}
 }

@@ -1,24 +1,29 @@
-using Dalrazo.Bd.Servicios;
-using Dalrazo.Eventos;
-using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.OpenId.Brokers.BasesDeDatos;
+using Dalrazo.Configuraciones;
+using Dalrazo.Inyecciones.Servicios;
 using Dalrazo.OpenId.Ejemplo;
-using Dalrazo.OpenId.OpenIddict.Extensions;
+using Dalrazo.Stubs.GeoIp;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
 var builder = WebApplication.CreateBuilder(args);
 
-// La parte del anfitrión: base de datos, identidad, unidad de trabajo y broker de eventos.
+// La parte del anfitrión: base de datos, los módulos del marco y el contexto HTTP como servicio.
 builder.Services.AddDbContext<AppDbContext>(o => o.UseNpgsql(builder.Configuration.GetConnectionString("OpenId")));
-builder.Services.AddIdentityCore<AppUser>()
-	.AddRoles<Role<AppUser>>()
-	.AddEntityFrameworkStores<AppDbContext>();
-builder.Services.AddScoped<IUnidadDeTrabajo, UnidadDeTrabajoEF<AppDbContext>>();
-builder.Services.AddSingleton<IBrokerEventosInternos, BrokerEventosInternos>();
-builder.Services.AddScoped<IBrokerBaseDeDatos<AppUser>, BrokerBaseDeDatosEF<AppDbContext, AppUser>>();
+builder.ConfiguraMvc();
+builder.ConfiguraIdentity<AppDbContext, AppUser, AppUsuario>();
+builder.ConfiguraEventos();
+builder.ConfiguraUnidadDeTrabajo<AppDbContext>();
+builder.ConfiguraOData();
+builder.ConfiguraProcesosDeArranque();
+builder.Services.AddMemoryCache();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddScoped(s => s.GetRequiredService<IHttpContextAccessor>().HttpContext!);
+builder.Services.AddScoped<IProcesoDeArranqueEncolado, SeederEjemplo>();
+builder.Services.AddHostedService<ServidorGeoLocalizacion>();
 
-// El núcleo OpenIddict del módulo.
-builder.Services.AddOpenIdCore<AppDbContext, AppUser>();
+// El módulo OpenId y su trabajo de purga.
+builder.ConfiguraOpenId<AppDbContext, AppUser, AppUsuario>();
+builder.ConfiguraQuartz();
 
 var app = builder.Build();
 
@@ -26,6 +31,11 @@ using (var scope = app.Services.CreateScope())
 {
 	await scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreatedAsync();
 }
+
+app.UseRouting();
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllers();
 
 app.Run();
 

@@ -14,8 +14,6 @@ using Dalrazo.Identity.Modelos.Dominio;
 using Dalrazo.Mvc.Excepciones;
 using Dalrazo.Mvc.Excepciones.Modelos;
 using Dalrazo.Mvc.Extensiones;
-using Dalrazo.Mvc.Mensajes;
-using Dalrazo.Mvc.Modelos.Dtos;
 using Dalrazo.Mvc.Servicios;
 using Dalrazo.Mvc.Servicios.Logs;
 using Dalrazo.OpenId.Modelos.Dominio;
@@ -30,7 +28,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ApplicationType = Dalrazo.OpenId.Modelos.Dominio.ApplicationType;
 using ClientType = Dalrazo.OpenId.Modelos.Dominio.ClientType;
-using ModelBase = Dalrazo.Mvc.Modelos.Dominio.ModelBase;
 
 namespace Dalrazo.OpenId.CasosDeUso
 {

@@ -19,14 +19,10 @@ using Dalrazo.Identity.Extensiones;
 using Dalrazo.Identity.Extensiones.IdentityExtensions;
 using Dalrazo.Identity.Modelos.Dominio;
 using Dalrazo.Identity.Servicios.Dominio;
-using Dalrazo.OpenId.CustomErrors;
 using Dalrazo.OpenId.Extensiones;
 using Dalrazo.OpenId.Modelos.Dominio;
-using Dalrazo.OpenId.OpenIddict.Abstractions.Builders;
-using Dalrazo.OpenId.OpenIddict.Abstractions.CustomParameters;
 using Dalrazo.OpenId.OpenIddict.Abstractions.Descriptors;
 using Dalrazo.OpenId.OpenIddict.Abstractions.Handlers;
-using Dalrazo.OpenId.OpenIddict.Abstractions.Helpers;
 using Dalrazo.OpenId.OpenIddict.Abstractions.Managers;
 using Dalrazo.OpenId.OpenIddict.Abstractions.Primitives;
 using Dalrazo.OpenId.Recursos;
@@ -105,7 +101,7 @@ namespace Dalrazo.OpenId.Controladores
             {
                 var identity = new ClaimsIdentity(TokenValidationParameters.DefaultAuthenticationType);
                 identity.SetClaim(OpenIddictConstants.Claims.Subject, userId);
-                identity.SetClaim(OpenIddictConstants.Claims.SessionId, sessionId);
+                identity.SetClaim(ConstantesOpenId.ClaimTypes.SessionId, sessionId);
                 if (!string.IsNullOrEmpty(originSessionId))
                     identity.SetClaim("osid", originSessionId);
 
@@ -136,7 +132,7 @@ namespace Dalrazo.OpenId.Controladores
                 switch (claim.Type)
                 {
                     case OpenIddictConstants.Claims.Subject:
-                    case OpenIddictConstants.Claims.SessionId:
+                    case ConstantesOpenId.ClaimTypes.SessionId:
                     case "osid":
                         yield return OpenIddictConstants.Destinations.AccessToken;
                         yield return OpenIddictConstants.Destinations.IdentityToken;
@@ -352,7 +348,7 @@ namespace Dalrazo.OpenId.Controladores
 
                     var identity = new ClaimsIdentity(TokenValidationParameters.DefaultAuthenticationType, OpenIddictConstants.Claims.Name, OpenIddictConstants.Claims.Role);
                     identity.SetClaim(OpenIddictConstants.Claims.Subject, userId)
-                        .SetClaim(OpenIddictConstants.Claims.SessionId, context.User.GetClaim(OpenIddictConstants.Claims.SessionId));
+                        .SetClaim(ConstantesOpenId.ClaimTypes.SessionId, context.User.GetClaim(ConstantesOpenId.ClaimTypes.SessionId));
 
                     // Añadir los scopes solicitados (en el flujo explícito sólo si ha dado consentimiento)
                     IEnumerable<string> grantedScopes = authorizationType != OpenIddictConstants.ConsentTypes.Explicit || userConsent == true
@@ -444,7 +440,7 @@ namespace Dalrazo.OpenId.Controladores
 
             var principal = new ClaimsPrincipal(result.ClaimsIdentity);
             var subject = principal.FindFirstValue(OpenIddictConstants.Claims.Subject);
-            var providerSessionId = principal.FindFirstValue(OpenIddictConstants.Claims.SessionId);
+            var providerSessionId = principal.FindFirstValue(ConstantesOpenId.ClaimTypes.SessionId);
 
             if (subject is null && providerSessionId is null)
             {
@@ -849,7 +845,7 @@ namespace Dalrazo.OpenId.Controladores
 
                 // Validar tokens de sesión
                 var subject = principal.GetClaim(OpenIddictConstants.Claims.Subject);
-                var sessionIdClaim = principal.GetClaim(OpenIddictConstants.Claims.SessionId);
+                var sessionIdClaim = principal.GetClaim(ConstantesOpenId.ClaimTypes.SessionId);
 
                 if (subject == null || sessionIdClaim == null)
                 {
@@ -905,7 +901,7 @@ namespace Dalrazo.OpenId.Controladores
 
                 // Validar tokens de sesión
                 var subject = principal.GetClaim(OpenIddictConstants.Claims.Subject);
-                var sessionIdClaim = principal.GetClaim(OpenIddictConstants.Claims.SessionId);
+                var sessionIdClaim = principal.GetClaim(ConstantesOpenId.ClaimTypes.SessionId);
 
                 if (subject == null || sessionIdClaim == null)
                 {

@@ -1,6 +1,5 @@
 using AutoMapper;
 using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.OpenId.Modelos.Contratos.Dominio;
 using Dalrazo.OpenId.Modelos.Dominio;
 using Dalrazo.OpenId.Modelos.Dtos;
 

@@ -1,5 +1,4 @@
 using AutoMapper;
-using Dalrazo.OpenId.Modelos.Contratos.Dominio;
 using Dalrazo.OpenId.Modelos.Dominio;
 using EstadoDominio = Dalrazo.OpenId.Modelos.Dominio.Status;
 using EstadoDto = Dalrazo.OpenId.Modelos.Dtos.Estado;

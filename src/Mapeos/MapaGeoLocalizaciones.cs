@@ -1,5 +1,4 @@
 using AutoMapper;
-using Dalrazo.OpenId.Modelos.Contratos.Dominio;
 using Dalrazo.OpenId.Modelos.Dominio;
 using GeoDto=Dalrazo.OpenId.Modelos.Dtos.GeoLocalizacion;
 

@@ -9,6 +9,16 @@ namespace Dalrazo.OpenId.Servicios
     /// </summary>
     public class FreeIpApiGeoLocationService : IGeoLocationService
     {
+        /// <summary>
+        /// Dirección base de la API; la configuración OpenId:GeoLocalizacion:Url la cambia.
+        /// </summary>
+        private readonly string _urlBase;
+
+        public FreeIpApiGeoLocationService(Microsoft.Extensions.Configuration.IConfiguration configuracion)
+        {
+            _urlBase = configuracion["OpenId:GeoLocalizacion:Url"] ?? "https://free.freeipapi.com";
+        }
+
         public async ValueTask<GeoLocation> GetGeoLocationAsync(
             string ipAddress,
             CancellationToken cancellationToken = default
@@ -20,7 +30,7 @@ namespace Dalrazo.OpenId.Servicios
                 return new GeoLocation();
 
             using var httpClient = new HttpClient();
-            var url = $"https://free.freeipapi.com/api/json/{ipAddress}";
+            var url = $"{_urlBase.TrimEnd('/')}/api/json/{ipAddress}";
 
             try
             {

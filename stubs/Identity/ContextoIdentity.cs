@@ -4,6 +4,7 @@ using Dalrazo.Identity.Modelos.Dominio;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 
 namespace Dalrazo.Identity.Modelos;
 
@@ -37,6 +38,10 @@ public class ContextoIdentity<TUser> : IdentityDbContext<TUser, Role<TUser>, str
 		{
 			b.ToTable("Scopes");
 			b.HasKey(s => s.Id);
+			b.Property(s => s.Permisos).HasConversion(
+				p => string.Join(' ', p),
+				p => p.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList(),
+				new ValueComparer<List<string>>((a, b) => a!.SequenceEqual(b!), p => p.Aggregate(0, (h, v) => HashCode.Combine(h, v)), p => p.ToList()));
 		});
 		p_builder.Entity<RoleScope<TUser>>(b =>
 		{

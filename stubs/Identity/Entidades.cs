@@ -111,4 +111,9 @@ public class Scope<TUser> where TUser : User<TUser>
 	public virtual string? DisplayName { get; set; }
 
 	public virtual string? Description { get; set; }
+
+	/// <summary>
+	/// Permisos que concede el alcance.
+	/// </summary>
+	public virtual List<string> Permisos { get; set; } = [];
 }

@@ -18,9 +18,25 @@ public class EjemploFactory : WebApplicationFactory<Program>
 		Database = "pruebas_" + Guid.NewGuid().ToString("N")[..12]
 	}.ConnectionString;
 
+	/// <summary>
+	/// El sustituto de geolocalización de esta fixture, en un puerto libre de loopback.
+	/// </summary>
+	public string UrlGeoIp { get; } = $"http://127.0.0.1:{PuertoLibre()}";
+
 	protected override void ConfigureWebHost(IWebHostBuilder p_builder)
 	{
 		p_builder.UseSetting("ConnectionStrings:OpenId", CadenaConexion);
+		p_builder.UseSetting("GeoIp:Url", UrlGeoIp);
+		p_builder.UseSetting("OpenId:GeoLocalizacion:Url", UrlGeoIp);
+	}
+
+	private static int PuertoLibre()
+	{
+		var escucha = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		escucha.Start();
+		var puerto = ((System.Net.IPEndPoint)escucha.LocalEndpoint).Port;
+		escucha.Stop();
+		return puerto;
 	}
 
 	/// <summary>

@@ -72,8 +72,16 @@ public class BrokerBaseDeDatosEF<TContext, TUser> : Dalrazo.Identity.Brokers.Bas
 	public Task<Token<TUser>> DeleteTokenAsync(Token<TUser> token, CancellationToken cancellationToken = default)
 		=> EliminaAsync(token, cancellationToken);
 
+	/// <summary>
+	/// Inserta la entidad y las nuevas que alcanzan sus navegaciones; una entidad que ya se guardó así
+	/// con otra (las filas de alcance de una autorización) no se inserta dos veces.
+	/// </summary>
 	private async Task<T> InsertaAsync<T>(T p_entidad, CancellationToken p_cancellationToken) where T : class
 	{
+		if (Contexto.Entry(p_entidad).State == EntityState.Unchanged)
+		{
+			return p_entidad;
+		}
 		Contexto.Add(p_entidad);
 		await Contexto.SaveChangesAsync(p_cancellationToken);
 		return p_entidad;

@@ -1,7 +1,5 @@
 using Dalrazo.Identity.Modelos.Dtos;
 using Dalrazo.Modelos;
-using Dalrazo.OpenId.Modelos.Dtos.Inputs;
-using Dalrazo.OpenId.Modelos.Dtos.Outputs;
 using Swashbuckle.AspNetCore.Annotations;
 
 namespace Dalrazo.OpenId.Modelos.Dtos;

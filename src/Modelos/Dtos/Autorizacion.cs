@@ -1,10 +1,4 @@
 using Dalrazo.Identity.Modelos.Dtos;
-using Dalrazo.Identity.Modelos.Dtos.Inputs;
-using Dalrazo.Identity.Modelos.Dtos.Outputs;
-using Dalrazo.Modelos.Inputs;
-using Dalrazo.Modelos.Outputs;
-using Dalrazo.OpenId.Modelos.Dtos.Inputs;
-using Dalrazo.OpenId.Modelos.Dtos.Outputs;
 using Swashbuckle.AspNetCore.Annotations;
 using System;
 

@@ -1,8 +1,5 @@
 using Dalrazo.Identity.Modelos.Dtos;
-using Dalrazo.Identity.Modelos.Dtos.Outputs;
 using Dalrazo.Modelos;
-using Dalrazo.OpenId.Modelos.Dtos.Inputs;
-using Dalrazo.OpenId.Modelos.Dtos.Outputs;
 using Swashbuckle.AspNetCore.Annotations;
 using System;
 

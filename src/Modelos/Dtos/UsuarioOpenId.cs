@@ -1,7 +1,4 @@
 using Dalrazo.Identity.Modelos.Dtos;
-using Dalrazo.Identity.Modelos.Dtos.Inputs;
-using Dalrazo.Identity.Modelos.Dtos.Outputs;
-using Dalrazo.OpenId.Modelos.Dtos.Inputs;
 using Swashbuckle.AspNetCore.Annotations;
 using System.Collections.Generic;
 

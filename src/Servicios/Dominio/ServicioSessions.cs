@@ -16,16 +16,8 @@ using Dalrazo.Mvc.Servicios;
 using Dalrazo.Mvc.Servicios.Logs;
 using Dalrazo.OpenId.Brokers.BasesDeDatos;
 using Dalrazo.OpenId.Eventos;
-using Dalrazo.OpenId.Helpers.Modelos;
-using Dalrazo.OpenId.Inyecciones.Contratos;
-using Dalrazo.OpenId.Inyecciones.Contratos.Dominio;
-using Dalrazo.OpenId.Inyecciones.Contratos.Helpers;
-using Dalrazo.OpenId.Jobs;
-using Dalrazo.OpenId.Jobs.Contratos;
 using Dalrazo.OpenId.Modelos.Dominio;
-using Dalrazo.OpenId.Modelos.Dominio.Externas;
 using Dalrazo.OpenId.Recursos;
-using Dalrazo.OpenId.Servicios.Dominio.Contratos;
 
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;

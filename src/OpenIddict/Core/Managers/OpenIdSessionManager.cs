@@ -650,6 +650,7 @@ public class OpenIdSessionManager<TSession> : IOpenIdSessionManager where TSessi
         descriptor.Subject = await Store.GetSubjectAsync(session, cancellationToken);
         descriptor.ProviderName = await Store.GetProviderNameAsync(session, cancellationToken);
         descriptor.ProviderSessionId = await Store.GetProviderSessionIdAsync(session, cancellationToken);
+        descriptor.ApplicationId = await Store.GetApplicationIdAsync(session, cancellationToken);
         descriptor.GeoLocation = await Store.GetGeoLocationAsync(session, cancellationToken) ?? new();
         descriptor.UserAgent = await Store.GetUserAgentAsync(session, cancellationToken);
         descriptor.LastActivity = await Store.GetLastActivityAsync(session, cancellationToken);

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Options;
 using Dalrazo.Identity.Autorizacion;
 using Dalrazo.Identity.Modelos.Dominio;
 using Dalrazo.OpenId.Brokers.BasesDeDatos;
+using Dalrazo.OpenId.Extensiones;
 using Dalrazo.OpenId.Modelos.Dominio;
 using System.Security.Claims;
 using static Dalrazo.Identity.Autorizacion.Permisos;
@@ -13,9 +14,10 @@ using static Dalrazo.Identity.Autorizacion.Permisos;
 namespace Dalrazo.OpenId.Autorizacion
 {
     /// <summary>
-    /// Narrows a user's permissions to the scopes they permanently granted to the calling client.
+    /// Loads the request's user context for OpenId: narrows a user's permissions to the scopes they
+    /// permanently granted to the calling client, and keeps the session id of the token's sid claim.
     /// </summary>
-    public class ServicioPermisosUsuario<TUser> : Identity.Autorizacion.ServicioPermisosUsuario<TUser>
+    public class LoaderContextoUsuario<TUser> : Identity.Autorizacion.LoaderContextoUsuario<TUser>
         where TUser : User<TUser>
     {
 
@@ -25,7 +27,7 @@ namespace Dalrazo.OpenId.Autorizacion
         private readonly string _userId;
         private readonly string _clientId;
 
-        public ServicioPermisosUsuario(
+        public LoaderContextoUsuario(
             IBrokerBaseDeDatos<TUser> baseDeDatos,
             IMemoryCache cache,
             HttpContext httpContext,
@@ -37,6 +39,8 @@ namespace Dalrazo.OpenId.Autorizacion
             // null.
             _userId = GetUserId(httpContext.User, options);
             _clientId = GetClientId(httpContext.User, options);
+            var sessionId = httpContext.User.FindFirstValue(ConstantesOpenId.ClaimTypes.SessionId);
+            if (sessionId != null) httpContext.SetSessionId(sessionId);
         }
 
         public override async Task<Permisos> GetPermisosUsuarioAsync(CancellationToken cancellationToken = default)
