@@ -88,17 +88,15 @@ public class BrokerBaseDeDatosEF<TContext, TUser> : Dalrazo.Identity.Brokers.Bas
 	}
 
 	/// <summary>
-	/// Guarda la entidad comprobando en la base que su token de concurrencia sigue siendo
-	/// p_tokenConcurrencia (el valor anterior al que ya lleva); si otro lo cambió, EF lanza
-	/// <see cref="DbUpdateConcurrencyException"/>.
+	/// Copia los valores de la entidad a la fila que el contexto rastrea o lee por su clave, y la guarda
+	/// comprobando en la base que su token de concurrencia sigue siendo p_tokenConcurrencia (el valor
+	/// anterior al que ya lleva la entidad); si otro lo cambió o la fila ya no existe, lanza
+	/// <see cref="DbUpdateConcurrencyException"/>. Las navegaciones de la entidad no se guardan.
 	/// </summary>
 	private async Task<T> ActualizaAsync<T>(T p_entidad, string? p_tokenConcurrencia, CancellationToken p_cancellationToken) where T : class
 	{
-		var entrada = Contexto.Entry(p_entidad);
-		if (entrada.State == EntityState.Detached)
-		{
-			Contexto.Attach(p_entidad);
-		}
+		var entrada = await RastreadaAsync(p_entidad, p_cancellationToken);
+		entrada.CurrentValues.SetValues(p_entidad);
 		entrada.State = EntityState.Modified;
 		if (p_tokenConcurrencia != null)
 		{
@@ -110,8 +108,25 @@ public class BrokerBaseDeDatosEF<TContext, TUser> : Dalrazo.Identity.Brokers.Bas
 
 	private async Task<T> EliminaAsync<T>(T p_entidad, CancellationToken p_cancellationToken) where T : class
 	{
-		Contexto.Remove(p_entidad);
+		var entrada = await RastreadaAsync(p_entidad, p_cancellationToken);
+		entrada.State = EntityState.Deleted;
 		await Contexto.SaveChangesAsync(p_cancellationToken);
 		return p_entidad;
+	}
+
+	/// <summary>
+	/// La entrada que el contexto rastrea con la clave de p_entidad (la lee si no la rastrea).
+	/// </summary>
+	private async Task<Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry<T>> RastreadaAsync<T>(T p_entidad, CancellationToken p_cancellationToken) where T : class
+	{
+		var entrada = Contexto.Entry(p_entidad);
+		if (entrada.State != EntityState.Detached)
+		{
+			return entrada;
+		}
+		var clave = entrada.Metadata.FindPrimaryKey()!.Properties.Select(p => entrada.Property(p.Name).CurrentValue).ToArray();
+		var rastreada = await Contexto.Set<T>().FindAsync(clave, p_cancellationToken)
+			?? throw new DbUpdateConcurrencyException("La fila ya no existe.");
+		return Contexto.Entry(rastreada);
 	}
 }
