@@ -54,7 +54,8 @@ namespace AutoMapper.AspNet.OData
 
 			var miembros = new List<string>();
 			AgregaMiembros(p_opciones.Context.ElementType as IEdmStructuredType, p_opciones.SelectExpand?.SelectExpandClause, "", miembros, 0);
-			var proyeccion = p_consulta.ProjectTo<TModel>(p_mapper.ConfigurationProvider, null, miembros.Distinct().ToArray());
+			var proyeccion = p_consulta.ProjectTo(p_mapper.ConfigurationProvider, null,
+				miembros.Distinct().Select(Expansion<TModel>).ToArray());
 
 			if (p_opciones.SelectExpand != null)
 			{
@@ -67,6 +68,11 @@ namespace AutoMapper.AspNet.OData
 			List<string> p_miembros, int p_profundidad)
 		{
 			if (p_tipo == null || p_profundidad > 4) return;
+			// La clave siempre se proyecta: OData ordena por ella para paginar de forma estable.
+			if (p_tipo is IEdmEntityType entidad)
+			{
+				p_miembros.AddRange(entidad.Key().Select(p => p_prefijo + ClrNombre(p)));
+			}
 			var todos = p_clausula == null || p_clausula.AllSelected;
 			if (todos)
 			{
@@ -90,6 +96,35 @@ namespace AutoMapper.AspNet.OData
 		}
 
 		private static string ClrNombre(IEdmProperty p_propiedad) => p_propiedad.Name;
+
+		/// <summary>
+		/// La expresión de expansión de AutoMapper para la ruta "A.B.C", con Select en cada colección:
+		/// d => d.A.Select(a => a.B.C).
+		/// </summary>
+		private static System.Linq.Expressions.Expression<Func<TModel, object>> Expansion<TModel>(string p_ruta)
+		{
+			var parametro = System.Linq.Expressions.Expression.Parameter(typeof(TModel), "d");
+			var cuerpo = Accede(parametro, p_ruta.Split('.'));
+			return System.Linq.Expressions.Expression.Lambda<Func<TModel, object>>(
+				System.Linq.Expressions.Expression.Convert(cuerpo, typeof(object)), parametro);
+		}
+
+		private static System.Linq.Expressions.Expression Accede(System.Linq.Expressions.Expression p_origen, string[] p_segmentos)
+		{
+			if (p_segmentos.Length == 0) return p_origen;
+			var elemento = p_origen.Type != typeof(string)
+				? p_origen.Type.GetInterfaces().Append(p_origen.Type)
+					.FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))?.GetGenericArguments()[0]
+				: null;
+			if (elemento != null)
+			{
+				var x = System.Linq.Expressions.Expression.Parameter(elemento, "x");
+				var interior = Accede(x, p_segmentos);
+				return System.Linq.Expressions.Expression.Call(typeof(Enumerable), nameof(Enumerable.Select), [elemento, interior.Type],
+					p_origen, System.Linq.Expressions.Expression.Lambda(interior, x));
+			}
+			return Accede(System.Linq.Expressions.Expression.Property(p_origen, p_segmentos[0]), p_segmentos[1..]);
+		}
 	}
 }
 

@@ -1,0 +1,204 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dalrazo.Eventos;
+using Dalrazo.Identity.Modelos.Dominio;
+using Dalrazo.Identity.Servicios.Dominio;
+using Dalrazo.OpenId.Ejemplo;
+using Dalrazo.OpenId.Eventos;
+using Dalrazo.OpenId.Modelos.Dominio;
+using Dalrazo.OpenId.Servicios.Dominio;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Dalrazo.OpenId.Tests;
+
+/// <summary>
+/// La gestión por OData de aplicaciones, autorizaciones y sesiones, y las propias (yo), con sus
+/// permisos, sobre el ejemplo arrancado.
+/// </summary>
+public class GestionTests : IClassFixture<EjemploFactory>
+{
+	private readonly EjemploFactory _factory;
+
+	public GestionTests(EjemploFactory p_factory)
+	{
+		_factory = p_factory;
+	}
+
+	private async Task<HttpClient> ClienteAsync(string p_email = "admin@ejemplo.local", string p_contrasena = "Admin-1234",
+		string p_alcances = "openid oidc yo.oidc")
+	{
+		var cliente = _factory.CreateClient();
+		var tokens = await OpenIdEndpointsTests.PostAsync(cliente, "/oidc/token", new()
+		{
+			["grant_type"] = "password", ["client_id"] = "front", ["client_secret"] = "secreto-del-front",
+			["username"] = p_email, ["password"] = p_contrasena, ["scope"] = p_alcances
+		}, p_agente: "gestion/" + p_email.Split('@')[0]);
+		cliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.GetProperty("access_token").GetString());
+		return cliente;
+	}
+
+	/// <summary>
+	/// Un usuario sin rol, que al crearse recibe los alcances yo.identity y yo.oidc.
+	/// </summary>
+	private async Task<(HttpClient Cliente, string Id)> UsuarioSinPermisosAsync(string p_email)
+	{
+		string id;
+		using (var ambito = _factory.Services.CreateScope())
+		{
+			var usuario = new AppUser { UserName = p_email, Email = p_email };
+			usuario.PasswordHash = ambito.ServiceProvider.GetRequiredService<IPasswordHasher<AppUser>>().HashPassword(usuario, "Otro-1234");
+			id = (await ambito.ServiceProvider.GetRequiredService<IServicioUsers<AppUser>>().CreateUserAsync(usuario)).Id;
+		}
+		await using (var contexto = _factory.Contexto())
+		{
+			var limite = DateTime.UtcNow.AddSeconds(20);
+			while (!await contexto.Set<UserScope<AppUser>>().AnyAsync(s => s.UserId == id && s.ScopeId == "yo.oidc") && DateTime.UtcNow < limite)
+				await Task.Delay(100);
+		}
+		return (await ClienteAsync(p_email, "Otro-1234", "openid yo.oidc"), id);
+	}
+
+	private static async Task<JsonElement> GetAsync(HttpClient p_cliente, string p_ruta)
+	{
+		var respuesta = await p_cliente.GetAsync(p_ruta);
+		var texto = await respuesta.Content.ReadAsStringAsync();
+		Assert.True(respuesta.IsSuccessStatusCode, $"{respuesta.StatusCode}: {texto}");
+		return JsonDocument.Parse(texto).RootElement;
+	}
+
+	private static string[] Ids(JsonElement p_lista, string p_campo = "Id")
+		=> p_lista.GetProperty("value").EnumerateArray().Select(e => e.GetProperty(p_campo).GetString()!).ToArray();
+
+	private async Task<string> CreaAutorizacionAsync(string p_userId, string p_clientId)
+	{
+		using var ambito = _factory.Services.CreateScope();
+		var servicios = ambito.ServiceProvider;
+		var aplicacion = await servicios.GetRequiredService<IServicioApplications<AppUser>>().GetApplications().FirstAsync(a => a.ClientId == p_clientId);
+		var autorizacion = await servicios.GetRequiredService<IServicioAuthorizations<AppUser>>().CreateAuthorizationAsync(new Authorization<AppUser>
+		{
+			ApplicationId = aplicacion.Id, UserId = p_userId, Type = AuthorizationType.Permanent, Status = Status.Valid, CreationDate = DateTimeOffset.UtcNow
+		});
+		await servicios.GetRequiredService<IServicioAuthorizationScopes<AppUser>>().CreateAuthorizationScopeAsync(
+			new AuthorizationScope<AppUser> { AuthorizationId = autorizacion.Id, ScopeId = "openid" });
+		return autorizacion.Id;
+	}
+
+	[Fact]
+	public async Task LasAplicacionesSeListanFiltranCreanEditanYBorran()
+	{
+		var cliente = await ClienteAsync();
+		var creada = await (await cliente.PostAsJsonAsync("/oidc/aplicaciones", new
+		{
+			TipoAplicacion = "Autonoma", IdCliente = "gestionada", TipoCliente = "Confidencial", Nombre = "Gestionada"
+		})).Content.ReadFromJsonAsync<JsonElement>();
+		var id = creada.GetProperty("Id").GetString()!;
+		Assert.StartsWith("OIDC-", creada.GetProperty("SecretoCliente").GetString());
+		await using (var contexto = _factory.Contexto())
+			Assert.True(await contexto.Set<AppUser>().AnyAsync(u => u.Id == creada.GetProperty("IdUsuario").GetString()));
+
+		Assert.Equal(["gestionada"], Ids(await GetAsync(cliente, "/oidc/aplicaciones?$filter=IdCliente eq 'gestionada'"), "IdCliente"));
+		Assert.Equal(["gestionada"], Ids(await GetAsync(cliente, "/oidc/aplicaciones?$orderby=IdCliente desc&$top=1&$select=IdCliente"), "IdCliente"));
+		Assert.Equal("Gestionada", (await GetAsync(cliente, $"/oidc/aplicaciones/{id}")).GetProperty("Nombre").GetString());
+
+		var editada = await cliente.PutAsJsonAsync($"/oidc/aplicaciones/{id}", new
+		{
+			TipoAplicacion = "Autonoma", IdCliente = "gestionada", TipoCliente = "Confidencial", Nombre = "Editada"
+		});
+		Assert.Equal(HttpStatusCode.OK, editada.StatusCode);
+		Assert.Equal("Editada", (await GetAsync(cliente, $"/oidc/aplicaciones/{id}")).GetProperty("Nombre").GetString());
+
+		Assert.Equal(HttpStatusCode.NoContent, (await cliente.DeleteAsync($"/oidc/aplicaciones/{id}")).StatusCode);
+		Assert.Equal(HttpStatusCode.NotFound, (await cliente.GetAsync($"/oidc/aplicaciones/{id}")).StatusCode);
+	}
+
+	[Fact]
+	public async Task LasAutorizacionesSeGestionan_YLasPropiasSoloLasDelUsuario()
+	{
+		var admin = await ClienteAsync();
+		var (otro, otroId) = await UsuarioSinPermisosAsync("otro-autorizaciones@ejemplo.local");
+		var adminId = (await GetAsync(admin, "/oidc/userinfo")).GetProperty("sub").GetString()!;
+		var deAdmin = await CreaAutorizacionAsync(adminId, "front");
+		var deOtro = await CreaAutorizacionAsync(otroId, "front");
+
+		Assert.Contains(deOtro, Ids(await GetAsync(admin, "/oidc/autorizaciones")));
+		Assert.Equal("openid", (await GetAsync(admin, $"/oidc/autorizaciones/{deOtro}?$expand=Alcances"))
+			.GetProperty("Alcances")[0].GetProperty("Id").GetString());
+		Assert.Equal([deOtro], Ids(await GetAsync(otro, "/oidc/yo/autorizaciones")));
+		Assert.Equal(deOtro, (await GetAsync(otro, $"/oidc/yo/autorizaciones/{deOtro}")).GetProperty("Id").GetString());
+
+		Assert.Equal(HttpStatusCode.NotFound, (await otro.GetAsync($"/oidc/yo/autorizaciones/{deAdmin}")).StatusCode);
+		Assert.NotEqual(HttpStatusCode.NoContent, (await otro.DeleteAsync($"/oidc/yo/autorizaciones/{deAdmin}")).StatusCode);
+		Assert.Equal(HttpStatusCode.NoContent, (await otro.DeleteAsync($"/oidc/yo/autorizaciones/{deOtro}")).StatusCode);
+		Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/oidc/autorizaciones/{deAdmin}")).StatusCode);
+		Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/oidc/autorizaciones/{deAdmin}")).StatusCode);
+	}
+
+	[Fact]
+	public async Task LasSesionesSeGestionan_YAlBorrarlaSePublicaSuCierre()
+	{
+		var admin = await ClienteAsync();
+		var propias = await GetAsync(admin, "/oidc/yo/sesiones?$expand=GeoLocalizacion");
+		var sesion = propias.GetProperty("value").EnumerateArray().First(s => s.GetProperty("AgenteDeUsuario").GetString() == "gestion/admin");
+		Assert.Equal("Mountain View", sesion.GetProperty("GeoLocalizacion").GetProperty("Ciudad").GetString());
+		var id = sesion.GetProperty("Id").GetString()!;
+		Assert.Contains(id, Ids(await GetAsync(admin, "/oidc/sesiones")));
+		Assert.Equal(id, (await GetAsync(admin, $"/oidc/sesiones/{id}")).GetProperty("Id").GetString());
+
+		var cerradas = new List<string>();
+		using var suscripcion = _factory.Services.GetRequiredService<IBrokerEventosInternos>()
+			.Suscribe<EventoSessionClosed>(e => { lock (cerradas) cerradas.Add(e.Contenido.Id); return ValueTask.CompletedTask; });
+		Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/oidc/sesiones/{id}")).StatusCode);
+
+		Assert.Contains(id, cerradas);
+		Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/oidc/sesiones/{id}")).StatusCode);
+	}
+
+	[Fact]
+	public async Task SinPermisoDa403_UnCuerpoInvalidoDa400_YUnIdDesconocido404()
+	{
+		var (sinPermisos, _) = await UsuarioSinPermisosAsync("sin-permisos@ejemplo.local");
+		var admin = await ClienteAsync();
+
+		Assert.Equal(HttpStatusCode.Forbidden, (await sinPermisos.GetAsync("/oidc/aplicaciones")).StatusCode);
+		Assert.Equal(HttpStatusCode.OK, (await sinPermisos.GetAsync("/oidc/yo/sesiones")).StatusCode);
+		Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/oidc/aplicaciones", new { TipoAplicacion = "Autonoma", TipoCliente = "Confidencial" })).StatusCode);
+		Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/oidc/aplicaciones/no-existe")).StatusCode);
+	}
+}
+
+/// <summary>
+/// El ejemplo con otro prefijo de rutas y la gestión de sesiones deshabilitada.
+/// </summary>
+public class EjemploConOpcionesFactory : EjemploFactory
+{
+	protected override void ConfigureWebHost(IWebHostBuilder p_builder)
+	{
+		base.ConfigureWebHost(p_builder);
+		p_builder.UseSetting("OpenId:Endpoints:Prefijo", "auth");
+		p_builder.UseSetting("OpenId:Endpoints:DeshabilitarGestionDeSesiones", "true");
+	}
+}
+
+public class OpcionesDeEndpointsTests(EjemploConOpcionesFactory p_factory) : IClassFixture<EjemploConOpcionesFactory>
+{
+	[Fact]
+	public async Task ElPrefijoMueveLasRutasYDeshabilitarQuitaLaSuya()
+	{
+		var cliente = p_factory.CreateClient();
+		var tokens = await OpenIdEndpointsTests.PostAsync(cliente, "/auth/token", new()
+		{
+			["grant_type"] = "password", ["client_id"] = "front", ["client_secret"] = "secreto-del-front",
+			["username"] = "admin@ejemplo.local", ["password"] = "Admin-1234", ["scope"] = "openid oidc"
+		});
+		cliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.GetProperty("access_token").GetString());
+
+		Assert.Equal(HttpStatusCode.OK, (await cliente.GetAsync("/auth/aplicaciones")).StatusCode);
+		Assert.Equal(HttpStatusCode.NotFound, (await cliente.GetAsync("/oidc/aplicaciones")).StatusCode);
+		Assert.Equal(HttpStatusCode.NotFound, (await cliente.GetAsync("/auth/sesiones")).StatusCode);
+	}
+}
