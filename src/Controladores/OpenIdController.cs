@@ -84,7 +84,7 @@ namespace Dalrazo.OpenId.Controladores
                 var scopeString = result.Ticket?.Properties?.GetString("callback.scope");
                 var scope = !string.IsNullOrWhiteSpace(scopeString)
                     ? scopeString.Split(' ').Where(s => !string.IsNullOrWhiteSpace(s)).ToImmutableArray()
-                    : default;
+                    : ImmutableArray<string>.Empty;
 
                 return (result.Principal, tokens, state, scope);
             }

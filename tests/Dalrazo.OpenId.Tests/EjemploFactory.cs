@@ -23,14 +23,20 @@ public class EjemploFactory : WebApplicationFactory<Program>
 	/// </summary>
 	public string UrlGeoIp { get; } = $"http://127.0.0.1:{PuertoLibre()}";
 
+	/// <summary>
+	/// Ajustes de configuración propios de la instancia.
+	/// </summary>
+	public Dictionary<string, string> Ajustes { get; } = [];
+
 	protected override void ConfigureWebHost(IWebHostBuilder p_builder)
 	{
+		foreach (var (clave, valor) in Ajustes) p_builder.UseSetting(clave, valor);
 		p_builder.UseSetting("ConnectionStrings:OpenId", CadenaConexion);
 		p_builder.UseSetting("GeoIp:Url", UrlGeoIp);
 		p_builder.UseSetting("OpenId:GeoLocalizacion:Url", UrlGeoIp);
 	}
 
-	private static int PuertoLibre()
+	internal static int PuertoLibre()
 	{
 		var escucha = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
 		escucha.Start();

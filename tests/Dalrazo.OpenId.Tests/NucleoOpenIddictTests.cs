@@ -124,6 +124,14 @@ public class NucleoOpenIddictTests : IClassFixture<EjemploFactory>
 		})))!;
 		var tokenViejo = await CreaTokenAsync(sesionActual, antigua);
 		var tokenActual = await CreaTokenAsync(sesionActual, DateTimeOffset.UtcNow);
+		var autorizaciones = servicios.GetRequiredService<IOpenIddictAuthorizationManager>();
+		async Task<string> CreaAutorizacionAsync(DateTimeOffset p_creacion) => (await autorizaciones.GetIdAsync(await autorizaciones.CreateAsync(new OpenIdAuthorizationDescriptor
+		{
+			ApplicationId = applicationId, Subject = userId, SessionId = await sesiones.GetIdAsync(sesionActual),
+			Status = OpenIddictConstants.Statuses.Valid, Type = OpenIddictConstants.AuthorizationTypes.AdHoc, CreationDate = p_creacion
+		})))!;
+		var autorizacionVieja = await CreaAutorizacionAsync(antigua);
+		var autorizacionActual = await CreaAutorizacionAsync(DateTimeOffset.UtcNow);
 
 		var planificador = await _factory.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
 		await planificador.Start();
@@ -135,7 +143,8 @@ public class NucleoOpenIddictTests : IClassFixture<EjemploFactory>
 		{
 			await Task.Delay(200);
 		}
-		while (await contexto.Set<Session<AppUser>>().AnyAsync(s => s.Id == ((Session<AppUser>)sesionVieja).Id) && DateTime.UtcNow < limite)
+		while ((await contexto.Set<Session<AppUser>>().AnyAsync(s => s.Id == ((Session<AppUser>)sesionVieja).Id)
+			|| await contexto.Set<Authorization<AppUser>>().AnyAsync(a => a.Id == autorizacionVieja)) && DateTime.UtcNow < limite)
 		{
 			await Task.Delay(200);
 		}
@@ -143,5 +152,7 @@ public class NucleoOpenIddictTests : IClassFixture<EjemploFactory>
 		Assert.True(await contexto.Set<Token<AppUser>>().AnyAsync(t => t.Id == tokenActual));
 		Assert.False(await contexto.Set<Session<AppUser>>().AnyAsync(s => s.Id == ((Session<AppUser>)sesionVieja).Id));
 		Assert.True(await contexto.Set<Session<AppUser>>().AnyAsync(s => s.Id == ((Session<AppUser>)sesionActual).Id));
+		Assert.False(await contexto.Set<Authorization<AppUser>>().AnyAsync(a => a.Id == autorizacionVieja));
+		Assert.True(await contexto.Set<Authorization<AppUser>>().AnyAsync(a => a.Id == autorizacionActual));
 	}
 }

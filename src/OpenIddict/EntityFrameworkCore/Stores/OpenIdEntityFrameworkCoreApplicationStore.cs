@@ -835,7 +835,9 @@ namespace Dalrazo.OpenId.OpenIddict.EntityFrameworkCore.Stores
             }
 
 
-            await foreach (var application in query.AsAsyncEnumerable())
+            // The page is read whole before it is handed out, so callers can run other queries on
+            // the same connection while they go through it.
+            foreach (var application in await query.ToListAsync(cancellationToken))
             {
                 yield return application;
             }
