@@ -58,6 +58,24 @@ public static class ExtensionesServicios
 	public static Exception CreaYRegistraExcepcionDeDependencia<T>(this T p_loggable, Exception p_excepcion) where T : ILoggable
 		=> Registra(p_loggable, LogLevel.Error, new ExcepcionDeDependencia(p_excepcion));
 
+	/// <summary>
+	/// Nombres de versiones anteriores de los tres métodos de arriba.
+	/// </summary>
+	public static Exception CrearYRegistraExcepcionDeValidacion<T>(this T p_loggable, Exception p_excepcion) where T : ILoggable
+		=> p_loggable.CreaYRegistraExcepcionDeValidacion(p_excepcion);
+
+	public static Exception CrearYRegistraExcepcionDeServicio<T>(this T p_loggable, Exception p_excepcion) where T : ILoggable
+		=> p_loggable.CreaYRegistraExcepcionDeServicio(p_excepcion);
+
+	public static Exception CrearYRegistraExcepcionDeDependencia<T>(this T p_loggable, Exception p_excepcion) where T : ILoggable
+		=> p_loggable.CreaYRegistraExcepcionDeDependencia(p_excepcion);
+
+	public static Exception CrearYRegistraExcepcionDeServicioCritico<T>(this T p_loggable, Exception p_excepcion) where T : ILoggable
+		=> Registra(p_loggable, LogLevel.Critical, new ExcepcionDeServicio(p_excepcion));
+
+	public static void RegistraInformacion<T>(this T p_loggable, string p_mensaje) where T : ILoggable
+		=> p_loggable.Logs.Registra(LogLevel.Information, typeof(T).FullName ?? typeof(T).Name, p_mensaje);
+
 	private static Exception Registra<T>(T p_loggable, LogLevel p_nivel, Exception p_excepcion) where T : ILoggable
 	{
 		p_loggable.Logs.Registra(p_nivel, typeof(T).FullName ?? typeof(T).Name, p_excepcion.Message, p_excepcion);
