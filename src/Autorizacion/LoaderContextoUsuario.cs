@@ -46,7 +46,7 @@ namespace Dalrazo.OpenId.Autorizacion
         public override async Task<Permisos> GetPermisosUsuarioAsync(CancellationToken cancellationToken = default)
         {
             // A cached null value counts as a miss and is recomputed.
-            if (_cache.TryGetValue(ConstantesOpenId.Cache.KeyPermisos(_userIds.ToArray()), out Permisos? permisos) && permisos != null)
+            if (_cache.TryGetValue(ConstantesOpenId.Cache.KeyPermisos([.. _userIds, _clientId]), out Permisos? permisos) && permisos != null)
                 return permisos;
 
             Permisos permisosBase = await base.GetPermisosUsuarioAsync(cancellationToken);
@@ -58,7 +58,7 @@ namespace Dalrazo.OpenId.Autorizacion
             permisos = Interseccion(permisosBase, filtrPermisosChekedPermisosCliente);
 
             // Cached for one minute, so revoked grants can stay effective for up to that long.
-            _cache.Set(ConstantesOpenId.Cache.KeyPermisos(_userIds.ToArray()), permisos, TimeSpan.FromMinutes(1));
+            _cache.Set(ConstantesOpenId.Cache.KeyPermisos([.. _userIds, _clientId]), permisos, TimeSpan.FromMinutes(1));
 
             return permisos;
         }

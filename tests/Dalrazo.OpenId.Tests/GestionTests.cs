@@ -202,3 +202,60 @@ public class OpcionesDeEndpointsTests(EjemploConOpcionesFactory p_factory) : ICl
 		Assert.Equal(HttpStatusCode.NotFound, (await cliente.GetAsync("/auth/sesiones")).StatusCode);
 	}
 }
+
+/// <summary>
+/// El LoaderContextoUsuario de OpenId: con el token de un cliente no autónomo, los permisos del
+/// usuario se limitan a los alcances que le concedió de forma permanente.
+/// </summary>
+public class PermisosDeClienteTests(EjemploFactory p_factory) : IClassFixture<EjemploFactory>
+{
+	[Fact]
+	public async Task UnClienteNoAutonomoSoloTieneLosPermisosQueElUsuarioLeConcedio()
+	{
+		const string email = "delegado@ejemplo.local";
+		using (var ambito = p_factory.Services.CreateScope())
+		{
+			var servicios = ambito.ServiceProvider;
+			var usuario = new AppUser { UserName = email, Email = email };
+			usuario.PasswordHash = servicios.GetRequiredService<IPasswordHasher<AppUser>>().HashPassword(usuario, "Delegado-1234");
+			var userId = (await servicios.GetRequiredService<IServicioUsers<AppUser>>().CreateUserAsync(usuario)).Id;
+			var aplicacion = await servicios.GetRequiredService<IServicioApplications<AppUser>>().CreateApplicationAsync(new Application<AppUser>
+			{
+				ClientId = "delegada", ApplicationType = ApplicationType.NonAutonomous, ClientType = ClientType.Confidential,
+				RedirectUris = ["http://127.0.0.1/delegada"]
+			}, "secreto-delegada");
+			await EventosTests.AlcancesAsync(p_factory, userId, 2);
+			await EventosTests.AlcancesAsync(p_factory, aplicacion.UserId!, 2);
+			await servicios.GetRequiredService<IServicioUserScopes<AppUser>>().CreateUserScopeAsync(
+				new UserScope<AppUser> { UserId = aplicacion.UserId!, ScopeId = "yo.oidc.sesiones.view" });
+		}
+		var cliente = p_factory.CreateClient();
+		var front = (await OpenIdEndpointsTests.PostAsync(cliente, "/oidc/token", new()
+		{
+			["grant_type"] = "password", ["client_id"] = "front", ["client_secret"] = "secreto-del-front",
+			["username"] = email, ["password"] = "Delegado-1234", ["scope"] = "openid yo.oidc"
+		}, p_agente: "permisos/front")).GetProperty("access_token").GetString()!;
+		using (var peticion = new HttpRequestMessage(HttpMethod.Get, "/oidc/yo/autorizaciones"))
+		{
+			peticion.Headers.Authorization = new AuthenticationHeaderValue("Bearer", front);
+			Assert.Equal(HttpStatusCode.OK, (await cliente.SendAsync(peticion)).StatusCode);
+		}
+
+		var retorno = new Uri((await OpenIdEndpointsTests.PostAsync(cliente, "/oidc/authorize", new()
+		{
+			["client_id"] = "delegada", ["response_type"] = "code", ["redirect_uri"] = "http://127.0.0.1/delegada",
+			["scope"] = "openid yo.oidc.sesiones.view", ["state"] = "e", ["user_consent"] = "true",
+			["code_challenge"] = "E9Melhoa2OwvFrEMTJguCHaoeK1t8URWbuGJSstw-cM", ["code_challenge_method"] = "S256"
+		}, front)).GetProperty("redirectUri").GetString()!);
+		var delegado = (await OpenIdEndpointsTests.PostAsync(cliente, "/oidc/token", new()
+		{
+			["grant_type"] = "authorization_code", ["client_id"] = "delegada", ["client_secret"] = "secreto-delegada",
+			["code"] = System.Web.HttpUtility.ParseQueryString(retorno.Query)["code"]!, ["redirect_uri"] = "http://127.0.0.1/delegada",
+			["code_verifier"] = "dBjftJeZ4CVP-mB92K27uhbUJU1p1r_wW1gFWFOEjXk"
+		})).GetProperty("access_token").GetString()!;
+		cliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", delegado);
+
+		Assert.Equal(HttpStatusCode.OK, (await cliente.GetAsync("/oidc/yo/sesiones")).StatusCode);
+		Assert.Equal(HttpStatusCode.Forbidden, (await cliente.GetAsync("/oidc/yo/autorizaciones")).StatusCode);
+	}
+}
