@@ -155,4 +155,25 @@ public class NucleoOpenIddictTests : IClassFixture<EjemploFactory>
 		Assert.False(await contexto.Set<Authorization<AppUser>>().AnyAsync(a => a.Id == autorizacionVieja));
 		Assert.True(await contexto.Set<Authorization<AppUser>>().AnyAsync(a => a.Id == autorizacionActual));
 	}
+
+	[Fact]
+	public async Task UnTokenSoloSeCanjeaUnaVez_AunqueDosAmbitosLoTenganCargado()
+	{
+		var (servicios, applicationId, userId) = await PreparaAplicacionAsync("cliente-canje");
+		var sesion = await CreaSesionAsync(servicios, applicationId, userId, DateTimeOffset.UtcNow);
+		var tokens = servicios.GetRequiredService<IOpenIddictTokenManager>();
+		var id = (await tokens.GetIdAsync(await tokens.CreateAsync(new OpenIdTokenDescriptor
+		{
+			ApplicationId = applicationId, Subject = userId, SessionId = await servicios.GetRequiredService<IOpenIdSessionManager>().GetIdAsync(sesion),
+			Status = OpenIddictConstants.Statuses.Valid, Type = OpenIddictConstants.TokenTypeIdentifiers.Private.AuthorizationCode,
+			CreationDate = DateTimeOffset.UtcNow, ExpirationDate = DateTimeOffset.UtcNow.AddMinutes(5)
+		})))!;
+		var primero = _factory.Services.CreateScope().ServiceProvider.GetRequiredService<IOpenIddictTokenManager>();
+		var segundo = _factory.Services.CreateScope().ServiceProvider.GetRequiredService<IOpenIddictTokenManager>();
+		var tokenPrimero = (await primero.FindByIdAsync(id))!;
+		var tokenSegundo = (await segundo.FindByIdAsync(id))!;
+
+		Assert.True(await primero.TryRedeemAsync(tokenPrimero));
+		Assert.False(await segundo.TryRedeemAsync(tokenSegundo));
+	}
 }
