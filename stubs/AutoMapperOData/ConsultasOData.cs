@@ -71,12 +71,12 @@ namespace AutoMapper.AspNet.OData
 			// La clave siempre se proyecta: OData ordena por ella para paginar de forma estable.
 			if (p_tipo is IEdmEntityType entidad)
 			{
-				p_miembros.AddRange(entidad.Key().Select(p => p_prefijo + ClrNombre(p)));
+				p_miembros.AddRange(entidad.Key().Select(p => p_prefijo + p.Name));
 			}
 			var todos = p_clausula == null || p_clausula.AllSelected;
 			if (todos)
 			{
-				p_miembros.AddRange(p_tipo.StructuralProperties().Select(p => p_prefijo + ClrNombre(p)));
+				p_miembros.AddRange(p_tipo.StructuralProperties().Select(p => p_prefijo + p.Name));
 			}
 			if (p_clausula == null) return;
 			foreach (var item in p_clausula.SelectedItems)
@@ -84,18 +84,16 @@ namespace AutoMapper.AspNet.OData
 				switch (item)
 				{
 					case PathSelectItem seleccion when seleccion.SelectedPath.LastSegment is PropertySegment propiedad:
-						p_miembros.Add(p_prefijo + ClrNombre(propiedad.Property));
+						p_miembros.Add(p_prefijo + propiedad.Property.Name);
 						break;
 					case ExpandedNavigationSelectItem expansion when expansion.PathToNavigationProperty.LastSegment is NavigationPropertySegment navegacion:
-						var nombre = p_prefijo + ClrNombre(navegacion.NavigationProperty);
+						var nombre = p_prefijo + navegacion.NavigationProperty.Name;
 						p_miembros.Add(nombre);
 						AgregaMiembros(navegacion.NavigationProperty.ToEntityType(), expansion.SelectAndExpand, nombre + ".", p_miembros, p_profundidad + 1);
 						break;
 				}
 			}
 		}
-
-		private static string ClrNombre(IEdmProperty p_propiedad) => p_propiedad.Name;
 
 		/// <summary>
 		/// La expresión de expansión de AutoMapper para la ruta "A.B.C", con Select en cada colección:

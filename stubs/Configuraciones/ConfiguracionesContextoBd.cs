@@ -14,9 +14,7 @@ public static class ConfiguracionesContextoBd
 		/// </summary>
 		public enum TipoBd
 		{
-			SqlServer,
-			PostgreSql,
-			MySql
+			PostgreSql
 		}
 	}
 }

@@ -8,31 +8,19 @@ namespace Dalrazo.EF.Extensiones;
 public static class ExtensionesPropertyBuilder
 {
 	/// <summary>
-	/// Columna de texto sin límite de longitud en el motor dado.
+	/// Columna de texto sin límite de longitud (PostgreSQL: text).
 	/// </summary>
 	public static PropertyBuilder<T> IsUnlimitedString<T>(this PropertyBuilder<T> p_propiedad, TipoBd p_tipoBd)
 	{
-		return p_propiedad.HasColumnType(p_tipoBd switch
-		{
-			TipoBd.SqlServer => "nvarchar(max)",
-			TipoBd.MySql => "longtext",
-			_ => "text"
-		});
+		return p_propiedad.HasColumnType("text");
 	}
 
 	/// <summary>
-	/// Fecha con desplazamiento: nativa donde el motor la tiene; en MySQL se guarda en UTC.
+	/// Fecha con desplazamiento (PostgreSQL: timestamp with time zone, que solo admite UTC).
 	/// </summary>
 	public static PropertyBuilder<DateTimeOffset?> IsDateTimeOffset(this PropertyBuilder<DateTimeOffset?> p_propiedad, TipoBd p_tipoBd)
 	{
-		return p_tipoBd switch
-		{
-			TipoBd.SqlServer => p_propiedad.HasColumnType("datetimeoffset"),
-			TipoBd.PostgreSql => p_propiedad.HasColumnType("timestamp with time zone")
-				.HasConversion(v => v.HasValue ? v.Value.ToUniversalTime() : v, v => v),
-			_ => p_propiedad.HasConversion(
-				v => v.HasValue ? v.Value.UtcDateTime : (DateTime?)null,
-				v => v.HasValue ? new DateTimeOffset(DateTime.SpecifyKind(v.Value, DateTimeKind.Utc)) : null)
-		};
+		return p_propiedad.HasColumnType("timestamp with time zone")
+			.HasConversion(v => v.HasValue ? v.Value.ToUniversalTime() : v, v => v);
 	}
 }

@@ -10,8 +10,6 @@ namespace Dalrazo.Eventos;
 public class EventoRecibido<T>(T p_contenido)
 {
 	public T Contenido { get; } = p_contenido;
-
-	public DateTimeOffset Fecha { get; } = DateTimeOffset.UtcNow;
 }
 
 public interface IBrokerEventosInternos

@@ -9,10 +9,6 @@ namespace OpenIddict.Quartz;
 
 public sealed class OpenIddictQuartzOptions
 {
-	public bool DisableAuthorizationPruning { get; set; }
-
-	public bool DisableTokenPruning { get; set; }
-
 	/// <summary>
 	/// Veces que Quartz reintenta de inmediato una ejecución fallida.
 	/// </summary>
@@ -49,16 +45,10 @@ public sealed class OpenIddictQuartzJob(IOptionsMonitor<OpenIddictQuartzOptions>
 		using var scope = provider.CreateScope();
 		try
 		{
-			if (!opciones.DisableTokenPruning)
-			{
-				await scope.ServiceProvider.GetRequiredService<IOpenIddictTokenManager>()
-					.PruneAsync(DateTimeOffset.UtcNow - opciones.MinimumTokenLifespan, cancellationToken);
-			}
-			if (!opciones.DisableAuthorizationPruning)
-			{
-				await scope.ServiceProvider.GetRequiredService<IOpenIddictAuthorizationManager>()
-					.PruneAsync(DateTimeOffset.UtcNow - opciones.MinimumAuthorizationLifespan, cancellationToken);
-			}
+			await scope.ServiceProvider.GetRequiredService<IOpenIddictTokenManager>()
+				.PruneAsync(DateTimeOffset.UtcNow - opciones.MinimumTokenLifespan, cancellationToken);
+			await scope.ServiceProvider.GetRequiredService<IOpenIddictAuthorizationManager>()
+				.PruneAsync(DateTimeOffset.UtcNow - opciones.MinimumAuthorizationLifespan, cancellationToken);
 		}
 		catch (Exception e) when (e is not OperationCanceledException)
 		{
