@@ -479,6 +479,8 @@ namespace Dalrazo.OpenId.Controladores
             await foreach (var session in sessionManager.FindAsync(userId, Statuses.Valid, provider, providerSessionId, token))
             {
                 await sessionManager.TryRevokeAsync(session);
+                await foreach (var tokenSesion in tokenManager.FindBySessionIdAsync(await sessionManager.GetIdAsync(session, token), token))
+                    await tokenManager.TryRevokeAsync(tokenSesion, token);
             }
 
             return NoContent();
@@ -518,6 +520,8 @@ namespace Dalrazo.OpenId.Controladores
             {
                 // revocamos la session y sus tokens relacionados
                 await sessionManager.TryRevokeAsync(session);
+                await foreach (var tokenSesion in tokenManager.FindBySessionIdAsync(sessionId, token))
+                    await tokenManager.TryRevokeAsync(tokenSesion, token);
             }
             catch (Exception ex)
             {

@@ -169,14 +169,28 @@ public class OpenIdEndpointsTests : IClassFixture<EjemploFactory>
 	}
 
 	[Fact]
-	public async Task ElLogoutRevocaLaSesion()
+	public async Task ElLogoutRevocaLaSesionYSusTokens()
 	{
-		var bearer = (await PasswordAsync(_cliente, p_agente: "pruebas/logout")).GetProperty("access_token").GetString()!;
+		var tokens = await PasswordAsync(_cliente, p_agente: "pruebas/logout");
+		var bearer = tokens.GetProperty("access_token").GetString()!;
 
 		await PostAsync(_cliente, "/oidc/logout", new(), bearer, HttpStatusCode.NoContent);
 
 		Assert.Equal(Status.Revoked, (await SesionAsync("pruebas/logout")).Status);
+		var refresco = await PostAsync(_cliente, "/oidc/token", new()
+		{
+			["grant_type"] = "refresh_token", ["client_id"] = "front", ["client_secret"] = "secreto-del-front",
+			["refresh_token"] = tokens.GetProperty("refresh_token").GetString()!
+		}, p_esperado: HttpStatusCode.BadRequest);
+		Assert.Equal("invalid_grant", refresco.GetProperty("error").GetString());
+		Assert.False(await ActivoAsync(_cliente, bearer));
 	}
+
+	internal static async Task<bool> ActivoAsync(HttpClient p_cliente, string p_token)
+		=> (await PostAsync(p_cliente, "/oidc/token/introspect", new()
+		{
+			["client_id"] = "front", ["client_secret"] = "secreto-del-front", ["token"] = p_token
+		})).GetProperty("active").GetBoolean();
 
 	[Fact]
 	public async Task LaRevocacionInvalidaElTokenDeRefresco()
@@ -187,10 +201,6 @@ public class OpenIdEndpointsTests : IClassFixture<EjemploFactory>
 			["client_id"] = "front", ["client_secret"] = "secreto-del-front", ["token"] = refresco, ["token_type_hint"] = "refresh_token"
 		});
 
-		var introspeccion = await PostAsync(_cliente, "/oidc/token/introspect", new()
-		{
-			["client_id"] = "front", ["client_secret"] = "secreto-del-front", ["token"] = refresco
-		});
-		Assert.False(introspeccion.GetProperty("active").GetBoolean());
+		Assert.False(await ActivoAsync(_cliente, refresco));
 	}
 }

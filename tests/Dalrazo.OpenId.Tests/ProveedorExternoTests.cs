@@ -124,14 +124,17 @@ public class ProveedorExternoTests(DosInstanciasFixture p_instancias) : IClassFi
 	[Fact]
 	public async Task ElLogoutDelProveedorRevocaLaSesionLocal_YSeRechazaOtroProveedorOUnaFirmaMala()
 	{
-		var (_, proveedor, local) = await LoginExternoAsync("saliente@proveedor.local");
+		var (tokens, proveedor, local) = await LoginExternoAsync("saliente@proveedor.local");
+		var acceso = tokens.GetProperty("access_token").GetString()!;
+		Assert.True(await OpenIdEndpointsTests.ActivoAsync(local, acceso));
 
 		await OpenIdEndpointsTests.PostAsync(proveedor, "/oidc/logout", new(), p_esperado: HttpStatusCode.NoContent);
 
 		var limite = DateTime.UtcNow.AddSeconds(20);
-		while ((await SesionExternaAsync("saliente@proveedor.local")).Status == Status.Valid && DateTime.UtcNow < limite)
+		while (await OpenIdEndpointsTests.ActivoAsync(local, acceso) && DateTime.UtcNow < limite)
 			await Task.Delay(200);
 		Assert.Equal(Status.Revoked, (await SesionExternaAsync("saliente@proveedor.local")).Status);
+		Assert.False(await OpenIdEndpointsTests.ActivoAsync(local, acceso));
 
 		var falso = "eyJhbGciOiJSUzI1NiIsInR5cCI6IkpXVCJ9.eyJzdWIiOiJ4Iiwic2lkIjoieSJ9.firma";
 		Assert.Equal(HttpStatusCode.BadRequest, (await local.PostAsync("/oidc/logout/otro",
