@@ -54,8 +54,16 @@ namespace AutoMapper.AspNet.OData
 
 			var miembros = new List<string>();
 			AgregaMiembros(p_opciones.Context.ElementType as IEdmStructuredType, p_opciones.SelectExpand?.SelectExpandClause, "", miembros, 0);
+			// $filter y $orderby se aplican sobre la proyección: los miembros que leen también se proyectan.
+			var variables = new Dictionary<string, string>();
+			AgregaLeidos(p_opciones.Filter?.FilterClause.Expression, variables, miembros);
+			for (var orden = p_opciones.OrderBy?.OrderByClause; orden != null; orden = orden.ThenBy)
+			{
+				AgregaLeidos(orden.Expression, variables, miembros);
+			}
 			var proyeccion = p_consulta.ProjectTo(p_mapper.ConfigurationProvider, null,
 				miembros.Distinct().Select(Expansion<TModel>).ToArray());
+			proyeccion = proyeccion.Provider.CreateQuery<TModel>(new TraductorEnumerados(p_mapper).Visit(proyeccion.Expression));
 
 			if (p_opciones.SelectExpand != null)
 			{
@@ -96,6 +104,96 @@ namespace AutoMapper.AspNet.OData
 		}
 
 		/// <summary>
+		/// Agrega las rutas ("A.B") de los miembros que lee la expresión de $filter o $orderby p_nodo;
+		/// p_variables da la ruta de cada variable de las lambdas any/all.
+		/// </summary>
+		private static void AgregaLeidos(QueryNode? p_nodo, Dictionary<string, string> p_variables, List<string> p_miembros)
+		{
+			switch (p_nodo)
+			{
+				case BinaryOperatorNode n:
+					AgregaLeidos(n.Left, p_variables, p_miembros);
+					AgregaLeidos(n.Right, p_variables, p_miembros);
+					break;
+				case UnaryOperatorNode n:
+					AgregaLeidos(n.Operand, p_variables, p_miembros);
+					break;
+				case ConvertNode n:
+					AgregaLeidos(n.Source, p_variables, p_miembros);
+					break;
+				case InNode n:
+					AgregaLeidos(n.Left, p_variables, p_miembros);
+					AgregaLeidos(n.Right, p_variables, p_miembros);
+					break;
+				case SingleValueFunctionCallNode n:
+					foreach (var parametro in n.Parameters) AgregaLeidos(parametro, p_variables, p_miembros);
+					break;
+				case CountNode n:
+					AgregaLeidos(n.Source, p_variables, p_miembros);
+					break;
+				case LambdaNode n:
+					var origen = Ruta(n.Source, p_variables);
+					if (origen == null) break;
+					p_miembros.Add(origen);
+					AgregaLeidos(n.Body, new Dictionary<string, string>(p_variables) { [n.CurrentRangeVariable.Name] = origen + "." }, p_miembros);
+					break;
+				default:
+					var ruta = Ruta(p_nodo, p_variables);
+					if (ruta != null) p_miembros.Add(ruta);
+					break;
+			}
+		}
+
+		/// <summary>
+		/// La ruta del miembro que designa p_nodo, o null si no designa uno.
+		/// </summary>
+		private static string? Ruta(QueryNode? p_nodo, Dictionary<string, string> p_variables)
+		{
+			(QueryNode Origen, string Nombre)? acceso = p_nodo switch
+			{
+				SingleValuePropertyAccessNode n => (n.Source, n.Property.Name),
+				CollectionPropertyAccessNode n => (n.Source, n.Property.Name),
+				SingleComplexNode n => (n.Source, n.Property.Name),
+				CollectionComplexNode n => (n.Source, n.Property.Name),
+				SingleNavigationNode n => (n.Source, n.NavigationProperty.Name),
+				CollectionNavigationNode n => (n.Source, n.NavigationProperty.Name),
+				_ => null
+			};
+			if (acceso == null) return null;
+			var prefijo = acceso.Value.Origen switch
+			{
+				ResourceRangeVariableReferenceNode v => p_variables.GetValueOrDefault(v.Name, ""),
+				NonResourceRangeVariableReferenceNode v => p_variables.GetValueOrDefault(v.Name, ""),
+				var origen => Ruta(origen, p_variables) is string ruta ? ruta + "." : null
+			};
+			return prefijo == null ? null : prefijo + acceso.Value.Nombre;
+		}
+
+		/// <summary>
+		/// Sustituye la copia de un enumerado que AutoMapper proyecta (new E { value__ = x.value__ }) por
+		/// la elección entre los valores que da el mapa de enumerados, que SQL sabe filtrar y ordenar.
+		/// </summary>
+		private sealed class TraductorEnumerados(IMapper p_mapper) : System.Linq.Expressions.ExpressionVisitor
+		{
+			protected override System.Linq.Expressions.Expression VisitMemberInit(System.Linq.Expressions.MemberInitExpression node)
+			{
+				if (!node.Type.IsEnum || node.Bindings is not [System.Linq.Expressions.MemberAssignment
+					{ Expression: System.Linq.Expressions.MemberExpression { Expression: { Type.IsEnum: true } origen } }])
+				{
+					return base.VisitMemberInit(node);
+				}
+				System.Linq.Expressions.Expression resultado = System.Linq.Expressions.Expression.Default(node.Type);
+				foreach (var valor in Enum.GetValues(origen.Type))
+				{
+					resultado = System.Linq.Expressions.Expression.Condition(
+						System.Linq.Expressions.Expression.Equal(origen, System.Linq.Expressions.Expression.Constant(valor)),
+						System.Linq.Expressions.Expression.Constant(p_mapper.Map(valor, origen.Type, node.Type)), resultado);
+				}
+				return resultado;
+			}
+		}
+
+		/// <summary>
 		/// La expresión de expansión de AutoMapper para la ruta "A.B.C", con Select en cada colección:
 		/// d => d.A.Select(a => a.B.C).
 		/// </summary>
@@ -121,7 +219,9 @@ namespace AutoMapper.AspNet.OData
 				return System.Linq.Expressions.Expression.Call(typeof(Enumerable), nameof(Enumerable.Select), [elemento, interior.Type],
 					p_origen, System.Linq.Expressions.Expression.Lambda(interior, x));
 			}
-			return Accede(System.Linq.Expressions.Expression.Property(p_origen, p_segmentos[0]), p_segmentos[1..]);
+			// AutoMapper reconoce el miembro a expandir tal como lo declara su tipo, no como lo hereda otro.
+			var propiedad = p_origen.Type.GetProperty(p_segmentos[0])!;
+			return Accede(System.Linq.Expressions.Expression.Property(p_origen, propiedad.DeclaringType!.GetProperty(propiedad.Name)!), p_segmentos[1..]);
 		}
 	}
 }

@@ -117,6 +117,40 @@ public class GestionTests : IClassFixture<EjemploFactory>
 	}
 
 	[Fact]
+	public async Task LasConsultasFiltranYOrdenanFueraDelSelect_PorEnumeradosYExpandenElUsuario()
+	{
+		var cliente = await ClienteAsync();
+		await cliente.PostAsJsonAsync("/oidc/aplicaciones", new
+		{
+			TipoAplicacion = "Autonoma", IdCliente = "consulta-a", TipoCliente = "Confidencial", Nombre = "Consulta A"
+		});
+		await cliente.PostAsJsonAsync("/oidc/aplicaciones", new
+		{
+			TipoAplicacion = "NoAutonoma", IdCliente = "consulta-b", TipoCliente = "Publico", Nombre = "Consulta B",
+			UrisRedireccionAutorizacion = new[] { "http://127.0.0.1/b" }
+		});
+		var cerrada = await ClienteAsync();
+		await OpenIdEndpointsTests.PostAsync(cerrada, "/oidc/logout", new(), p_esperado: HttpStatusCode.NoContent);
+
+		Assert.Equal(["consulta-b"], Ids(await GetAsync(cliente, "/oidc/aplicaciones?$filter=contains(Nombre,'Consulta B')&$select=IdCliente"), "IdCliente"));
+		Assert.Equal(["consulta-b", "consulta-a"], Ids(await GetAsync(cliente,
+			"/oidc/aplicaciones?$filter=startswith(IdCliente,'consulta-')&$orderby=Nombre desc&$select=IdCliente"), "IdCliente"));
+		Assert.Equal(["consulta-b"], Ids(await GetAsync(cliente,
+			"/oidc/aplicaciones?$filter=TipoAplicacion eq 'NoAutonoma' and TipoCliente eq 'Publico'&$select=IdCliente"), "IdCliente"));
+		foreach (var estado in new[] { "Valida", "Revocada" })
+		{
+			var sesiones = Ids(await GetAsync(cliente, $"/oidc/sesiones?$filter=Estado eq '{estado}'&$select=Estado"), "Estado");
+			Assert.NotEmpty(sesiones);
+			Assert.All(sesiones, e => Assert.Equal(estado, e));
+		}
+
+		var usuarios = (await GetAsync(cliente, "/oidc/sesiones?$expand=Usuario($select=Email)&$select=Id")).GetProperty("value").EnumerateArray();
+		Assert.Contains(usuarios, s => s.GetProperty("Usuario").GetProperty("Email").GetString() == "admin@ejemplo.local");
+		var aplicacion = (await GetAsync(cliente, "/oidc/aplicaciones?$filter=IdCliente eq 'consulta-a'&$expand=Usuario")).GetProperty("value")[0];
+		Assert.Equal(aplicacion.GetProperty("IdUsuario").GetString(), aplicacion.GetProperty("Usuario").GetProperty("Id").GetString());
+	}
+
+	[Fact]
 	public async Task LasAutorizacionesSeGestionan_YLasPropiasSoloLasDelUsuario()
 	{
 		var admin = await ClienteAsync();
