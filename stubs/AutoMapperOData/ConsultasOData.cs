@@ -153,8 +153,6 @@ namespace AutoMapper.AspNet.OData
 			{
 				SingleValuePropertyAccessNode n => (n.Source, n.Property.Name),
 				CollectionPropertyAccessNode n => (n.Source, n.Property.Name),
-				SingleComplexNode n => (n.Source, n.Property.Name),
-				CollectionComplexNode n => (n.Source, n.Property.Name),
 				SingleNavigationNode n => (n.Source, n.NavigationProperty.Name),
 				CollectionNavigationNode n => (n.Source, n.NavigationProperty.Name),
 				_ => null
