@@ -172,6 +172,8 @@ namespace Dalrazo.OpenId.CasosDeUso
         private Exception TratarExcepcion(Exception exception)
             => exception switch
             {
+                ExcepcionDeAutorizacion =>
+                    exception,
                 ExcepcionDeModelo =>
                     this.CreaYRegistraExcepcionDeValidacion(exception),
                 ExcepcionDeValidacion e =>
