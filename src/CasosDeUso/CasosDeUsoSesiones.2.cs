@@ -134,9 +134,9 @@ public class CasosDeUsoSesiones
             // finds under their own subject.
             var session = await _servicioSessions.GetSubjectSessionAsync(subject, id, cancellationToken);
             // The single session is wrapped in a one-element queryable so the same OData options
-            // can be applied; FirstOrDefaultAsync then yields null when the options filter it out,
+            // can be applied; FirstOrDefault then yields null when the options filter it out,
             // which is reported as not found.
-            var resultado = await new[] { session }.AsQueryable().GetQuery(_mapper, query).FirstOrDefaultAsync(cancellationToken);
+            var resultado = new[] { session }.AsQueryable().GetQuery(_mapper, query).FirstOrDefault();
             
             ValidaExistencia(resultado);
             return resultado;
