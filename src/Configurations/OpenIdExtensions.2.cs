@@ -58,9 +58,9 @@ public static partial class OpenIdExtensions
                     var json = JsonSerializer.Serialize(
                         path(location.ToString()), options.JsonSerializerOptions);
                     httpContext.Response.Headers.Append(HeaderNames.ContentType, "application/json");
-                    // The write task is not awaited, so OnStarting returns before the body is
+                    // The write task is returned, so OnStarting completes only after the body is
                     // written.
-                    httpContext.Response.WriteAsync(json);
+                    return httpContext.Response.WriteAsync(json);
                 }
                 return Task.CompletedTask;
             }, context);
@@ -373,19 +373,26 @@ public static partial class OpenIdExtensions
                 {
                     using var httpClient = new HttpClient();
 
-                    // Hace la solicitud POST a la ur de cierre configurada del cliente con un token de cierre en su cuerpo
-                    var response = await httpClient.PostAsync(backchannelLogoutUri, new FormUrlEncodedContent(new Dictionary<string, string>
+                    try
                     {
-                        { "logout_token", logoutToken }
-                    }));
+                        // Hace la solicitud POST a la ur de cierre configurada del cliente con un token de cierre en su cuerpo
+                        var response = await httpClient.PostAsync(backchannelLogoutUri, new FormUrlEncodedContent(new Dictionary<string, string>
+                        {
+                            { "logout_token", logoutToken }
+                        }));
 
-                    // Si no hay satisfactoria, se registra la falla en la bitacora
+                        // Si no hay satisfactoria, se registra la falla en la bitacora
 
-                    if (!response.IsSuccessStatusCode)
+                        if (!response.IsSuccessStatusCode)
+                        {
+                            // A non-success reply is only logged and does not fail the logout; a
+                            // transport exception from PostAsync is logged the same way.
+                            logger.LogWarning($"Backchannel logout failed for application {applicationId}: ({response.StatusCode}) {await response.Content.ReadAsStringAsync()}");
+                        }
+                    }
+                    catch (HttpRequestException ex)
                     {
-                        // A non-success reply is only logged and does not fail the logout. An
-                        // exception from PostAsync propagates through Task.WhenAll.
-                        logger.LogWarning($"Backchannel logout failed for application {applicationId}: ({response.StatusCode}) {await response.Content.ReadAsStringAsync()}");
+                        logger.LogWarning(ex, $"Backchannel logout failed for application {applicationId}: {ex.Message}");
                     }
                 }));
 
