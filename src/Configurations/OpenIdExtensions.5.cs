@@ -241,7 +241,7 @@ namespace Dalrazo.OpenId.Configurations
                     {
                         // A successful redeem consumes the recovery code, so the same code cannot
                         // be used for a later login.
-                        IdentityResult identityResult = await userManager.RedeemTwoFactorRecoveryCodeAsync( user, twoFactorRecoveryCode );
+                        IdentityResult identityResult = result.Succeeded ? await userManager.RedeemTwoFactorRecoveryCodeAsync( user, twoFactorRecoveryCode ) : IdentityResult.Failed( );
                         if( !identityResult.Succeeded )
                         {
                             result = SignInResult.Failed;
