@@ -167,9 +167,15 @@ public static partial class OpenIdExtensions
                     if (options.DisableUserCreation)
                         return TypedResults.Problem("User not found.", statusCode: StatusCodes.Status400BadRequest);
 
-                    // Without a name claim the user name is the provider name joined to the
+                    // Without a usable name claim (missing, with characters the user name rules
+                    // reject, or already taken) the user name is the provider name joined to the
                     // subject, for example "google" and "123" become "google123".
-                    var userName = result.principal.FindFirstValue(Claims.Name) ?? $"{provider}{providerKey}";
+                    var userName = result.principal.FindFirstValue(Claims.Name);
+                    var allowedUserNameCharacters = userManager.Options.User.AllowedUserNameCharacters;
+                    if (userName is null
+                        || (!string.IsNullOrEmpty(allowedUserNameCharacters) && userName.Any(c => !allowedUserNameCharacters.Contains(c)))
+                        || await userManager.FindByNameAsync(userName) is not null)
+                        userName = $"{provider}{providerKey}";
                     user = Activator.CreateInstance<TUser>();
                     await userManager.SetUserNameAsync(user, userName);
                     await userManager.SetEmailAsync(user, email);
