@@ -43,7 +43,7 @@ namespace Dalrazo.OpenId.Configurations
                     string scope when !string.IsNullOrWhiteSpace(scope) => scope.Split(' ', StringSplitOptions.None)
                                                                 .Where(static item => !string.IsNullOrWhiteSpace(item))
                                                                 .ToImmutableArray(),
-                    _ => default
+                    _ => ImmutableArray<string>.Empty
                 }
             );
         }
