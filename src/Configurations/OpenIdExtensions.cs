@@ -35,6 +35,9 @@ namespace Dalrazo.OpenId.Configurations;
 public static partial class OpenIdExtensions {
     private const string NAMESPACE = "OpenId";
 
+    private static bool IsLocalUrl(string? url) =>
+        url is not null && url.StartsWith('/') && (url.Length == 1 || (url[1] != '/' && url[1] != '\\'));
+
     /// <summary>
     /// Defines the controller used to handle default authorize operations to claim tokens by Identity request
     /// or authorization codes by external accounts.
@@ -228,7 +231,7 @@ public static partial class OpenIdExtensions {
                 Results<Ok<RedirectionResponse>, ChallengeHttpResult, ProblemHttpResult> (string provider, string returnUrl, string source, HttpContext context, IOptions<OpenIddictClientOptions> clientOptions) => {
                     return TypedResults.Challenge(authenticationSchemes: new List<string> { $"{provider}" },
                         properties: new AuthenticationProperties(new Dictionary<string, string?>
-                            { [BasePaths.ReturnUrlProperty] = returnUrl is not null && returnUrl.StartsWith('/') ? $"{returnUrl}" : $"{context.Request.PathBase}/" }));
+                            { [BasePaths.ReturnUrlProperty] = IsLocalUrl(returnUrl) ? $"{returnUrl}" : $"{context.Request.PathBase}/" }));
                 }).RequireAuthorization().DisableAntiforgery();
         }
         return routeGroup;
@@ -261,7 +264,7 @@ public static partial class OpenIdExtensions {
                         var properties = result.Properties;
 
                         //Redirect to the appropriate callback, depending on the request.
-                        var redirectUri = properties.RedirectUri ?? context.Request.PathBase + Uri.UnescapeDataString(returnUrl);
+                        var redirectUri = properties.RedirectUri ?? (IsLocalUrl(context.Request.PathBase + Uri.UnescapeDataString(returnUrl)) ? context.Request.PathBase + Uri.UnescapeDataString(returnUrl) : $"{context.Request.PathBase}/");
                         var serverCookieProperty = context.Request.Cookies["Server"]!;
 
                         var userService = context.RequestServices.GetRequiredService<IOpenIdUserService<TUser>>();
@@ -408,7 +411,7 @@ public static partial class OpenIdExtensions {
                             }
 
                             // Validate self generated code.
-                            var refreshTokenCode = refreshToken.Properties.Items[Parameters.Code];
+                            refreshToken.Properties.Items.TryGetValue(Parameters.Code, out var refreshTokenCode);
                             var clientIdAsn = refreshToken.Properties.Items[Parameters.ClientId] ?? throw new OpenIdException("Invalid client identifier!");
 
                             if (code != refreshTokenCode) {
