@@ -115,7 +115,7 @@ namespace Dalrazo.OpenId.Controladores {
                 application,
                 query,
                 cancellationToken);
-            return Ok(respuesta);
+            return StatusCode(StatusCodes.Status201Created, respuesta);
         }
 
         /// <summary>
