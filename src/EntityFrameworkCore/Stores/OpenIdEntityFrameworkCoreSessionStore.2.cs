@@ -441,11 +441,9 @@ public class OpenIdEntityFrameworkCoreSessionStore<TSession, TApplication, TAuth
 		List<Exception>? exceptions = null;
 
 		var context = await Context.GetDbContextAsync(cancellationToken);
-		// Tracking is forced only when bulk operations are disabled; otherwise the default query
-		// behaviour of the context applies.
-		IQueryable<TSession> query = Options.CurrentValue.DisableBulkOperations
-			? context.Set<TSession>().AsTracking()
-			: context.Set<TSession>();
+		// Tracking is forced whatever the bulk operations option says, because the loop below saves
+		// status changes through the change tracker.
+		IQueryable<TSession> query = context.Set<TSession>().AsTracking();
 
 		if (!String.IsNullOrEmpty(subject)) {
 			query = query.Where(session => session.Subject == subject);
