@@ -669,7 +669,9 @@ public class OpenIdEntityFrameworkCoreAuthorizationStore<TUser>
       string? type,
       CancellationToken cancellationToken)
    {
-      var query = BaseDeDatos.Authorizations.AsNoTracking();
+      var query = BaseDeDatos.Authorizations
+         .Include(authorization => authorization.Scopes)
+         .AsNoTracking();
       if (!string.IsNullOrEmpty(subject))
       {
          query = query.Where(authorization => authorization.UserId == subject);
