@@ -563,6 +563,7 @@ public class OpenIdEntityFrameworkCoreSessionStore<TUser> : IOpenIdSessionStore<
         {
             // The status is set before UpdateAsync, so that call compares the new Revoked status
             // with the stored one.
+            var previousStatus = session.Status;
             session.Status = Status.Revoked;
 
             // A failed update or publish is recorded and the session is left out of the count. The
@@ -590,7 +591,9 @@ public class OpenIdEntityFrameworkCoreSessionStore<TUser> : IOpenIdSessionStore<
                     CreationDate = session.CreationDate,
                 };
 
-                await _brokerEventos.PublishAsync(evento);
+                // UpdateAsync already announced a Valid session, and a closed one is not announced again.
+                if (previousStatus == Status.Inactive)
+                    await _brokerEventos.PublishAsync(evento);
             }
             catch (Exception exception) when (!OpenIdHelpers.IsFatal(exception))
             {
@@ -633,6 +636,7 @@ public class OpenIdEntityFrameworkCoreSessionStore<TUser> : IOpenIdSessionStore<
         {
             // The same per-session rules as RevokeAsync apply. The status is set before the
             // update, failures are collected, and only successes are counted.
+            var previousStatus = session.Status;
             session.Status = Status.Revoked;
 
             try
@@ -658,7 +662,9 @@ public class OpenIdEntityFrameworkCoreSessionStore<TUser> : IOpenIdSessionStore<
                     CreationDate = session.CreationDate,
                 };
 
-                await _brokerEventos.PublishAsync(evento);
+                // UpdateAsync already announced a Valid session, and a closed one is not announced again.
+                if (previousStatus == Status.Inactive)
+                    await _brokerEventos.PublishAsync(evento);
             }
             catch (Exception exception) when (!OpenIdHelpers.IsFatal(exception))
             {
