@@ -85,7 +85,7 @@ public static class OpenIdExtensions
 	{
 		private readonly IOptions<JsonSerializerOptions> _options = options;
 
-		public ValueTask HandleAsync(OpenIddictClientEvents.ApplyAuthorizationRequestContext context)
+		public async ValueTask HandleAsync(OpenIddictClientEvents.ApplyAuthorizationRequestContext context)
 		{
 			if (context is null)
 			{
@@ -111,11 +111,9 @@ public static class OpenIdExtensions
 				uri: uri.ToString()), _options.Value);
 
 			response.Headers.Append("Content-Type", "application/json");
-			response.WriteAsync(jsonData);
+			await response.WriteAsync(jsonData);
 
 			context.HandleRequest();
-
-			return default;
 		}
 	}
 
@@ -534,7 +532,7 @@ public static class OpenIdExtensions
 	{
 		private readonly IOptions<JsonSerializerOptions> _options = options;
 
-		public ValueTask HandleAsync(OpenIddictServerEvents.ApplyAuthorizationResponseContext context)
+		public async ValueTask HandleAsync(OpenIddictServerEvents.ApplyAuthorizationResponseContext context)
 		{
 			if (context is null)
 			{
@@ -546,7 +544,7 @@ public static class OpenIdExtensions
 
 			if (string.IsNullOrEmpty(context.RedirectUri) || !string.Equals(context.ResponseMode, OpenIddictConstants.ResponseModes.Query, StringComparison.Ordinal))
 			{
-				return default;
+				return;
 			}
 
 			context.Logger.LogInformation(Abstractions.Resources.ID6148, context.RedirectUri, context.Response);
@@ -566,11 +564,9 @@ public static class OpenIdExtensions
 				uri: uri.ToString()), _options.Value);
 
 			response.Headers.Append("Content-Type", "application/json");
-			response.WriteAsync(jsonData);
+			await response.WriteAsync(jsonData);
 
 			context.HandleRequest();
-
-			return default;
 		}
 	}
 
@@ -613,7 +609,7 @@ public static class OpenIdExtensions
 							context.Response.StatusCode = 200;
 							var jsonData = JsonSerializer.Serialize(path(redirectUrl.ToString()), options.JsonSerializerOptions);
 							context.Response.Headers.Append("Content-Type", "application/json");
-							context.Response.WriteAsync(jsonData);
+							return context.Response.WriteAsync(jsonData);
 						}
 					}
 
