@@ -321,9 +321,9 @@ public class ServicioApplications<TUser> : IServicioApplications<TUser>, ILoggab
         // stored one is null too.
         ValidaUserId(oldApplication.UserId, application.UserId);
 
-        // The expected token is read from the stored record, not from the caller's copy, so any
-        // token the caller supplies is overwritten.
-        string? oldSecurityCode = oldApplication.ConcurrencyToken;
+        // The expected token is taken from the caller's copy, so an update based on a stale copy
+        // does not match the stored token.
+        string? oldSecurityCode = application.ConcurrencyToken;
         // Each update writes a fresh token while passing the previous one to the broker as the
         // expected value.
         application.ConcurrencyToken = Guid.NewGuid().ToString();
