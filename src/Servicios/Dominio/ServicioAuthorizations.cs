@@ -181,8 +181,8 @@ namespace Dalrazo.OpenId.Servicios.Dominio
                 {
                     ValidaModelo(authorization);
 
-                    // The stored row is read first so that its concurrency token, not the one the
-                    // caller sent, becomes the expected value for the update.
+                    // The stored row is read first so that a missing authorization is reported as
+                    // not-exist; the token the caller sent is the expected value for the update.
                     var consulta = await _baseDeDatos.Authorizations
                         .AsNoTracking()
                         .FirstOrDefaultAsync(u => u.Id == authorization.Id,
@@ -192,7 +192,7 @@ namespace Dalrazo.OpenId.Servicios.Dominio
                     ValidaExistencia(consulta);
 
                     // Captured before the next line overwrites the token on the incoming entity.
-                    var concurrency = consulta.ConcurrencyToken;
+                    var concurrency = authorization.ConcurrencyToken;
 
                     // Every update stores a new token, so the stored value changes on each write.
                     // The broker receives the old value as the expected one.
@@ -343,7 +343,7 @@ namespace Dalrazo.OpenId.Servicios.Dominio
 
         /// <summary>
         /// Takes object so one check serves both lookup results and broker results. NotNull lets
-        /// later code such as consulta.ConcurrencyToken use the value without a null warning.
+        /// later code use the value without a null warning.
         /// </summary>
         private void ValidaExistencia(
             [System.Diagnostics.CodeAnalysis.NotNull] object authorization)
