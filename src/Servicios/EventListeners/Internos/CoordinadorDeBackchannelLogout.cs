@@ -59,9 +59,9 @@ public class CoordinadorDeBackchannelLogout<TUser> : BaseEventListener<EventoSes
     /// <param name="cancellationToken">Cancellation token</param>
     protected override async Task ExecuteAsync(EventoRecibido<EventoSessionClosed> eventoRecibido, IServiceProvider serviceProvider, CancellationToken cancellationToken)
     {
-        // Any exception, including the missing-session check, ends processing for every remaining
-        // application and is handed to CreaYRegistraExcepcionDeServicio instead of propagating to
-        // the broker.
+        // A missing session id or a failed post affects only that application or URI; any other
+        // exception ends processing for every remaining application and is handed to
+        // CreaYRegistraExcepcionDeServicio instead of propagating to the broker.
         try
         {
             // Obtiene el evento recibido
@@ -99,9 +99,10 @@ public class CoordinadorDeBackchannelLogout<TUser> : BaseEventListener<EventoSes
                     if ((await applicationManager.GetBackchannelLogoutSessionRequiredAsync(application)) && sessionId == null)
                     {
                         // The check runs after the token is generated, so a missing session id
-                        // still costs one token generation before this application aborts the
-                        // whole loop; applications later in the listing then get no logout.
-                        throw new InvalidOperationException(Resources.ID0017);
+                        // still costs one token generation before this application is skipped;
+                        // applications later in the listing still get their logout.
+                        this.CreaYRegistraExcepcionDeServicio(new InvalidOperationException(Resources.ID0017));
+                        continue;
                     }
                     // All URIs of one application are posted in parallel, and the next application
                     // waits until every post of this one has finished.
@@ -119,16 +120,22 @@ public class CoordinadorDeBackchannelLogout<TUser> : BaseEventListener<EventoSes
                             {
                                 ["logout_token"] = logoutToken
                             });
-                            // Envía el backchannel request
-                            var response = await httpClient.PostAsync(backchannelLogoutUri, content);
-                            // Si hubo un error en la respuesta
-                            if (!response.IsSuccessStatusCode)
+                            try
                             {
-                                // A non-success status is only logged and does not stop delivery
-                                // to other URIs, but a transport exception thrown by PostAsync
-                                // faults the task and surfaces through WhenAll into the outer
-                                // catch.
-                                logger.LogWarning($"Backchannel logout failed for application {applicationId}: ({response.StatusCode}) {await response.Content.ReadAsStringAsync()}");
+                                // Envía el backchannel request
+                                var response = await httpClient.PostAsync(backchannelLogoutUri, content);
+                                // Si hubo un error en la respuesta
+                                if (!response.IsSuccessStatusCode)
+                                {
+                                    // A non-success status is only logged and does not stop delivery
+                                    // to other URIs; a transport exception thrown by PostAsync is
+                                    // logged the same way.
+                                    logger.LogWarning($"Backchannel logout failed for application {applicationId}: ({response.StatusCode}) {await response.Content.ReadAsStringAsync()}");
+                                }
+                            }
+                            catch (HttpRequestException ex)
+                            {
+                                logger.LogWarning(ex, $"Backchannel logout failed for application {applicationId}: {ex.Message}");
                             }
                         }));
                     }
