@@ -97,10 +97,19 @@ public class ServicioApplications<TUser>(
             // The bot user's id is stored in the application settings under "userid".
             // UpdateApplicationAsync reads this key to find the user again. The user is created
             // before the application, so if the application creation fails afterwards, the bot
-            // user remains without an application.
+            // user is deleted again.
             applicationDescriptor.Settings["userid"] = userId;
 
-            object applicationObject = await _applicationManager.CreateAsync(applicationDescriptor, cancellationToken);
+            object applicationObject;
+            try
+            {
+                applicationObject = await _applicationManager.CreateAsync(applicationDescriptor, cancellationToken);
+            }
+            catch
+            {
+                await _userManager.DeleteAsync(user);
+                throw;
+            }
             application.Id = await _applicationManager.GetIdAsync(applicationObject, cancellationToken);
 
             return application;
