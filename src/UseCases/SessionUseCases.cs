@@ -125,9 +125,9 @@ public class SessionUseCases : ISessionUseCases, ILoggable
                 // The service returns one domain session, so it is wrapped in a one-element array
                 // to reuse the OData mapping; a filter that excludes it yields null and then a
                 // not-found fault.
-                DtoSession? sessionDto = await new DominioSession[] { session }
+                DtoSession? sessionDto = new DominioSession[] { session }
                     .AsQueryable().GetQuery(_mapper, query)
-                    .FirstOrDefaultAsync(cancellationToken);
+                    .FirstOrDefault();
 
                 ValidaExistencia(sessionDto);
 
