@@ -72,7 +72,14 @@ public class EventosTests(EjemploFactory p_factory) : IClassFixture<EjemploFacto
 		});
 		using (var ambito = _factory.Services.CreateScope())
 		{
-			await ambito.ServiceProvider.GetRequiredService<IServicioApplications<AppUser>>().CreateApplicationAsync(new Application<AppUser>
+			var aplicaciones = ambito.ServiceProvider.GetRequiredService<IServicioApplications<AppUser>>();
+			// Se lista antes (por su Id) y no hay nadie escuchando en su URI: no impide el aviso a la siguiente.
+			await aplicaciones.CreateApplicationAsync(new Application<AppUser>
+			{
+				Id = "00000000-inalcanzable", ClientId = "backchannel-inalcanzable", ApplicationType = ApplicationType.NonAutonomous,
+				ClientType = ClientType.Public, BackchannelLogoutUris = [$"http://127.0.0.1:{EjemploFactory.PuertoLibre()}/backchannel/"]
+			});
+			await aplicaciones.CreateApplicationAsync(new Application<AppUser>
 			{
 				ClientId = "con-backchannel", ApplicationType = ApplicationType.NonAutonomous, ClientType = ClientType.Public,
 				BackchannelLogoutUris = [url]

@@ -92,10 +92,12 @@ public class GestionTests : IClassFixture<EjemploFactory>
 	public async Task LasAplicacionesSeListanFiltranCreanEditanYBorran()
 	{
 		var cliente = await ClienteAsync();
-		var creada = await (await cliente.PostAsJsonAsync("/oidc/aplicaciones", new
+		var alta = await cliente.PostAsJsonAsync("/oidc/aplicaciones", new
 		{
 			TipoAplicacion = "Autonoma", IdCliente = "gestionada", TipoCliente = "Confidencial", Nombre = "Gestionada"
-		})).Content.ReadFromJsonAsync<JsonElement>();
+		});
+		Assert.Equal(HttpStatusCode.Created, alta.StatusCode);
+		var creada = await alta.Content.ReadFromJsonAsync<JsonElement>();
 		var id = creada.GetProperty("Id").GetString()!;
 		Assert.StartsWith("OIDC-", creada.GetProperty("SecretoCliente").GetString());
 		await using (var contexto = _factory.Contexto())
@@ -111,6 +113,21 @@ public class GestionTests : IClassFixture<EjemploFactory>
 		});
 		Assert.Equal(HttpStatusCode.OK, editada.StatusCode);
 		Assert.Equal("Editada", (await GetAsync(cliente, $"/oidc/aplicaciones/{id}")).GetProperty("Nombre").GetString());
+
+		// Una edición hecha sobre una copia leída antes de otra edición se rechaza.
+		using (var ambitoA = _factory.Services.CreateScope())
+		using (var ambitoB = _factory.Services.CreateScope())
+		{
+			var servicioA = ambitoA.ServiceProvider.GetRequiredService<IServicioApplications<AppUser>>();
+			var servicioB = ambitoB.ServiceProvider.GetRequiredService<IServicioApplications<AppUser>>();
+			var copiaA = (await servicioA.GetApplicationAsync(id))!;
+			var copiaB = (await servicioB.GetApplicationAsync(id))!;
+			copiaA.DisplayName = "Primera";
+			await servicioA.UpdateApplicationAsync(copiaA);
+			copiaB.DisplayName = "Atrasada";
+			await Assert.ThrowsAnyAsync<Exception>(() => servicioB.UpdateApplicationAsync(copiaB));
+		}
+		Assert.Equal("Primera", (await GetAsync(cliente, $"/oidc/aplicaciones/{id}")).GetProperty("Nombre").GetString());
 
 		Assert.Equal(HttpStatusCode.NoContent, (await cliente.DeleteAsync($"/oidc/aplicaciones/{id}")).StatusCode);
 		Assert.Equal(HttpStatusCode.NotFound, (await cliente.GetAsync($"/oidc/aplicaciones/{id}")).StatusCode);
