@@ -412,8 +412,8 @@ public class OpenIdEntityFrameworkCoreAuthorizationStore<TUser>
       }
       // Null Scopes give an empty array. Wrapping Array.Empty avoids allocating a new array.
       return authorization.Scopes == null
-         ? ((ValueTask<ImmutableArray<string>>)new ValueTask<ImmutableArray<string>>(
-            ImmutableCollectionsMarshal.AsImmutableArray(Array.Empty<string>())))
+         ? new ValueTask<ImmutableArray<string>>(
+            ImmutableCollectionsMarshal.AsImmutableArray(Array.Empty<string>()))
          : new ValueTask<ImmutableArray<string>>(authorization.Scopes.Select(scope => scope.ScopeId)
             .ToImmutableArray());
    }
