@@ -1117,7 +1117,7 @@ namespace Dalrazo.OpenId.Controladores
 
                 if (sessionId == null)
                 {
-                    return Problem(OpenIdResource.ErrorGeneratingSession, statusCode: 500);
+                    return Problem(OpenIdResource.ErrorGeneratingSession, statusCode: StatusCodes.Status500InternalServerError);
                 }
 
                 var principal = await Helper.GenerateUserClaimsPrincipalAsync(subject, sessionId, null, clientId, applicationUserId, request.GetScopes(), user, handlers, cancellationToken);

@@ -602,11 +602,11 @@ public static class OpenIdExtensions
 				{
 					var context = (HttpContext)state;
 
-					if (context.Response.StatusCode == 302 && context.Response.Headers.TryGetValue("Location", out var redirectUrl))
+					if (context.Response.StatusCode == StatusCodes.Status302Found && context.Response.Headers.TryGetValue("Location", out var redirectUrl))
 					{
 						if (context.Request.Path.HasValue && options.Paths.TryGetValue(context.Request.Path.Value, out var path))
 						{
-							context.Response.StatusCode = 200;
+							context.Response.StatusCode = StatusCodes.Status200OK;
 							var jsonData = JsonSerializer.Serialize(path(redirectUrl.ToString()), options.JsonSerializerOptions);
 							context.Response.Headers.Append("Content-Type", "application/json");
 							return context.Response.WriteAsync(jsonData);
