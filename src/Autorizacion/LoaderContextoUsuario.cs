@@ -51,11 +51,11 @@ namespace Dalrazo.OpenId.Autorizacion
 
             Permisos permisosBase = await base.GetPermisosUsuarioAsync(cancellationToken);
 
-            Permisos filtrPermisosChekedPermisosCliente = await GetPermisosAutorizadosAsync(cancellationToken);
+            Permisos permisosAutorizados = await GetPermisosAutorizadosAsync(cancellationToken);
 
             // The result is the intersection: base permissions limited to what the client is
             // authorized for.
-            permisos = Interseccion(permisosBase, filtrPermisosChekedPermisosCliente);
+            permisos = Interseccion(permisosBase, permisosAutorizados);
 
             // Cached for one minute, so revoked grants can stay effective for up to that long.
             _cache.Set(ConstantesOpenId.Cache.KeyPermisos([.. _userIds, _clientId]), permisos, TimeSpan.FromMinutes(1));

@@ -648,28 +648,28 @@ namespace Dalrazo.Configuraciones
 						// navigations hang off "Oidc". With the default "oidc" there is one
 						// segment, so the navigations sit directly on the entity type "Oidc".
 						var rutas = opcionesOpenId.Value.Prefix.Trim('/').Split('/');
-						var k = rutas[0];
+						var segmento = rutas[0];
 						// The first segment becomes an entity type because an EdmSingleton needs
 						// one. Later segments are complex types. ToTitleCase leaves all-uppercase
 						// words such as "API" as they are, while the singleton name is always
 						// lowercased.
-						var nombreComplejoAnterior = System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(k);
+						var nombreComplejoAnterior = System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(segmento);
 						var entityType = new EdmEntityType(NAMESPACE, nombreComplejoAnterior);
 						(modelo.SchemaElements as IList<IEdmSchemaElement>)!.Add(entityType);
-						var singleton = new EdmSingleton(modelo.EntityContainer, k.ToLower(), entityType);
+						var singleton = new EdmSingleton(modelo.EntityContainer, segmento.ToLower(), entityType);
 						(modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>)!.Add(singleton);
 						EdmStructuredType complejoAnterior = entityType;
 						for (var i = 1; i < rutas.Length; i++)
 						{
-							k = rutas[i];
-							var nombreComplejo = System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(k);
+							segmento = rutas[i];
+							var nombreComplejo = System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(segmento);
 							// Each segment adds a schema type named by its title-cased form in
 							// NAMESPACE. Segments must therefore be non-empty, must differ from
 							// each other after title-casing, and must not be "yo", which the "Yo"
 							// type below already uses. "api//oidc" would yield an empty name.
 							var complexType = new EdmComplexType(NAMESPACE, nombreComplejo);
 							(modelo.SchemaElements as IList<IEdmSchemaElement>)!.Add(complexType);
-							complejoAnterior.AddProperty(new EdmStructuralProperty(complejoAnterior, k.ToLower(), new EdmComplexTypeReference(complexType, false)));
+							complejoAnterior.AddProperty(new EdmStructuralProperty(complejoAnterior, segmento.ToLower(), new EdmComplexTypeReference(complexType, false)));
 							complejoAnterior = complexType;
 						}
 						if (!opcionesOpenId.Value.DisableApplicationManagement)
@@ -756,7 +756,7 @@ namespace Dalrazo.Configuraciones
 		#region Métodos de Extensión
 
 		/// <summary>
-		/// Configura el modelo de entidad OpenIdDict para usar con Entity Framework Core.
+		/// Configura el modelo de entidad OpenIddict para usar con Entity Framework Core.
 		/// </summary>
 		/// <remarks>
 		/// Primero, use este novedoso método en su contexto de base de datos.

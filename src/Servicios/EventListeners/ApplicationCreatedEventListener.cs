@@ -33,11 +33,11 @@ namespace Dalrazo.OpenId.Servicios.EventListeners
         private readonly IBrokerEventos<TUser> _brokerEventos;
         private readonly IServiceProvider _servicios;
         private readonly IServicioLogs _logs;
-        private readonly IHttpContextAccessor _contextAccesor;
+        private readonly IHttpContextAccessor _contextAccessor;
 
 
         public ApplicationCreatedEventListener(
-            IHttpContextAccessor contextAccesor,
+            IHttpContextAccessor contextAccessor,
             IBrokerEventos<TUser> brokerEventos,
             IServiceProvider servicios,
             IServicioLogs logs) 
@@ -45,7 +45,7 @@ namespace Dalrazo.OpenId.Servicios.EventListeners
             _brokerEventos = brokerEventos;
             _servicios = servicios;
             _logs = logs;
-            _contextAccesor = contextAccesor;
+            _contextAccessor = contextAccessor;
         }
 
         public IServicioLogs Logs => _logs;
@@ -81,13 +81,13 @@ namespace Dalrazo.OpenId.Servicios.EventListeners
         {
             // Captures the current request's principal at publish time, so this must be called
             // from a request thread; a null HttpContext throws here.
-            if(!_channel.Writer.TryWrite((application, _contextAccesor.HttpContext.User)))
+            if(!_channel.Writer.TryWrite((application, _contextAccessor.HttpContext.User)))
                 this.CrearYRegistraExcepcionDeServicioCritico(new Exception($"No se ha podido encolar la aplicación {application.Id}"));
 
             this.RegistraInformacion("Evento encolado");
         }
 
-        private async Task ExecuteAsync(Application<TUser> application, ClaimsPrincipal claimsPrincipal, CancellationToken cacenllationToken)
+        private async Task ExecuteAsync(Application<TUser> application, ClaimsPrincipal claimsPrincipal, CancellationToken cancellationToken)
         {
             this.RegistraInformacion("Inicio de tratamiento de evento");
 
@@ -101,7 +101,7 @@ namespace Dalrazo.OpenId.Servicios.EventListeners
                     // so services resolved in the scope act as that user.
                     scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { User = claimsPrincipal };
 
-                    await ExecuteAsync(application, scope.ServiceProvider, cacenllationToken).ConfigureAwait(false);
+                    await ExecuteAsync(application, scope.ServiceProvider, cancellationToken).ConfigureAwait(false);
                 }
             }
             catch (Exception e) 
@@ -118,7 +118,7 @@ namespace Dalrazo.OpenId.Servicios.EventListeners
         /// Implemented by derived listeners; services must be resolved from serviceProvider to see
         /// the substituted user.
         /// </summary>
-        protected abstract Task ExecuteAsync(Application<TUser> application, IServiceProvider serviceProvider, CancellationToken cacenllationToken);
+        protected abstract Task ExecuteAsync(Application<TUser> application, IServiceProvider serviceProvider, CancellationToken cancellationToken);
 
     }
 
