@@ -212,7 +212,7 @@ namespace Dalrazo.OpenId.Controladores
             [FromForm(Name = "redirect_uri")] string redirectUri,
             [FromForm(Name = "code_challenge")] string codeChallenge,
             [FromForm(Name = "code_challenge_method")] string codeChallengeMethod,
-            [FromForm(Name = "response_mode")] string responseCode,
+            [FromForm(Name = "response_mode")] string responseMode,
             [FromForm(Name = "nonce")] string nonce,
             [FromForm(Name = "prompt")] string prompt,
             [FromForm(Name = "user_consent")] bool? userConsent,

@@ -323,13 +323,13 @@ public class ServicioApplications<TUser> : IServicioApplications<TUser>, ILoggab
 
         // The expected token is taken from the caller's copy, so an update based on a stale copy
         // does not match the stored token.
-        string? oldSecurityCode = application.ConcurrencyToken;
+        string? concurrencyToken = application.ConcurrencyToken;
         // Each update writes a fresh token while passing the previous one to the broker as the
         // expected value.
         application.ConcurrencyToken = Guid.NewGuid().ToString();
 
         Application<TUser>? result = await _baseDeDatos
-            .UpdateApplicationAsync(application, oldSecurityCode, cancellationToken);
+            .UpdateApplicationAsync(application, concurrencyToken, cancellationToken);
         // A null result from the update is reported as not found, the same as a missing Id.
         ValidaExistencia(result);
 

@@ -115,16 +115,16 @@ public class ServicioAuthorizationScopes<TUser>
             {
                 ValidaId(id);
 
-                var AuthorizationScope = await _baseDeDatos.AuthorizationScopes
+                var authorizationScope = await _baseDeDatos.AuthorizationScopes
                     .AsNoTracking()
                     .FirstOrDefaultAsync(s =>
                         s.Id == id,
                         cancellationToken);
 
                 // Turns a missing row into ExcepcionModeloNoExiste, so null is never returned.
-                ValidaExistencia(AuthorizationScope);
+                ValidaExistencia(authorizationScope);
 
-                return AuthorizationScope;
+                return authorizationScope;
             },
             TratarExcepcion);
     }
@@ -219,24 +219,24 @@ public class ServicioAuthorizationScopes<TUser>
             {
                 ValidaId(id);
 
-                var authorizacion = await _baseDeDatos.AuthorizationScopes
+                var authorizationScope = await _baseDeDatos.AuthorizationScopes
                     .AsNoTracking()
                     .FirstOrDefaultAsync(s =>
                         s.Id == id,
                         cancellationToken);
 
                 // An unknown id fails here as not-exist, before the broker is called.
-                ValidaExistencia(authorizacion);
+                ValidaExistencia(authorizationScope);
 
-                authorizacion = await _baseDeDatos.DeleteAuthorizationScopeAsync(
-                    authorizacion,
+                authorizationScope = await _baseDeDatos.DeleteAuthorizationScopeAsync(
+                    authorizationScope,
                     cancellationToken);
 
                 // The broker's return is validated too, so a null result from the delete also
                 // surfaces as not-exist.
-                ValidaExistencia(authorizacion);
+                ValidaExistencia(authorizationScope);
 
-                return authorizacion;
+                return authorizationScope;
             },
             TratarExcepcion);
     }

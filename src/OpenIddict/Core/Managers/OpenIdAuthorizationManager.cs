@@ -38,25 +38,25 @@ namespace Dalrazo.OpenId.OpenIddict.Core.Managers
                 throw new ArgumentException(Resources.ID0195, nameof(identifier));
 
             // With entity caching disabled, the store is queried directly instead of the cache.
-            var tokens = Options.CurrentValue.DisableEntityCaching ?
+            var authorizations = Options.CurrentValue.DisableEntityCaching ?
                Store.FindBySessionIdAsync(identifier, cancellationToken) :
                Cache.FindBySessionIdAsync(identifier, cancellationToken);
 
             if (Options.CurrentValue.DisableAdditionalFiltering)
-                return tokens;
+                return authorizations;
 
             // Lookups may match loosely (for example case-insensitively), so each result is
             // re-read and kept only on an exact ordinal match of the session id.
             return Filter(cancellationToken);
             async IAsyncEnumerable<TAuthorization> Filter([EnumeratorCancellation] CancellationToken cancellationToken)
             {
-                await foreach (var token in tokens)
+                await foreach (var authorization in authorizations)
                 {
                     // A null stored session id never equals the non-empty identifier, so such
                     // authorizations are dropped.
-                    if (string.Equals(await Store.GetSessionIdAsync(token, cancellationToken), identifier, StringComparison.Ordinal))
+                    if (string.Equals(await Store.GetSessionIdAsync(authorization, cancellationToken), identifier, StringComparison.Ordinal))
                     {
-                        yield return token;
+                        yield return authorization;
                     }
                 }
             }

@@ -206,20 +206,20 @@ public class OpenIdSessionManager<TSession> : IOpenIdSessionManager where TSessi
     /// Retrieves all the sessions matching the specified parameters.
     /// </summary>
     /// <param name="subject">The subject associated with the sessions.</param>
-    /// <param name="client">The client identifier associated with the sessions.</param>
     /// <param name="status">The session status.</param>
-    /// <param name="type">The session type.</param>
+    /// <param name="providerName">The name of the provider that opened the sessions.</param>
+    /// <param name="providerSessionId">The session identifier given by that provider.</param>
     /// <param name="cancellationToken">The <see cref="CancellationToken"/> used to monitor asynchronous operations.</param>
     /// <returns>The sessions corresponding to the criteria.</returns>
     public virtual IAsyncEnumerable<TSession> FindAsync(
-        string? subject, string? client, string? status, string? type,
+        string? subject, string? status, string? providerName, string? providerSessionId,
         CancellationToken cancellationToken = default)
     {
         // When caching is on, results come from the cache, which may hold entries that do not
         // match the criteria exactly. The filter below exists to catch those.
         var sessions = Options.CurrentValue.DisableEntityCaching ?
-            Store.FindAsync(subject, client, status, type, cancellationToken) :
-            Cache.FindAsync(subject, client, status, type, cancellationToken);
+            Store.FindAsync(subject, status, providerName, providerSessionId, cancellationToken) :
+            Cache.FindAsync(subject, status, providerName, providerSessionId, cancellationToken);
 
         // With additional filtering disabled, the raw sequence from the store or cache is returned
         // unchanged.

@@ -109,7 +109,7 @@ public class OpenIdEntityFrameworkCoreAuthorizationConfiguration<TUser>
                     .Deserialize<Dictionary<string, JsonElement>>(properties, _jsonSerializerOptions))
             .IsUnlimitedString(_tipoBd);
 
-        builder.Property(token => token.CreationDate)
+        builder.Property(authorization => authorization.CreationDate)
             .IsDateTimeOffset(_tipoBd);
 
         // Deleting a user deletes all of their authorizations.

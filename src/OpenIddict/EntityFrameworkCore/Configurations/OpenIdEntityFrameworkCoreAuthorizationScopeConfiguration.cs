@@ -72,17 +72,17 @@ public class OpenIdEntityFrameworkCoreAuthorizationScopeConfiguration<TUser>
 
         // Removing an authorization removes its scope rows, so a user or application delete
         // cascades down to this table.
-        builder.HasOne(authorization => authorization.Authorization)
-            .WithMany(application => application.Scopes)
-            .HasForeignKey(authorization => authorization.AuthorizationId)
+        builder.HasOne(authorizationScope => authorizationScope.Authorization)
+            .WithMany(authorization => authorization.Scopes)
+            .HasForeignKey(authorizationScope => authorizationScope.AuthorizationId)
             .OnDelete(DeleteBehavior.Cascade)
             .IsRequired();
 
         // No navigation back from Scope; deleting a scope removes every grant of it across all
         // authorizations.
-        builder.HasOne<Scope<TUser>>(authorization => authorization.Scope)
+        builder.HasOne<Scope<TUser>>(authorizationScope => authorizationScope.Scope)
             .WithMany()
-            .HasForeignKey(authorization => authorization.ScopeId)
+            .HasForeignKey(authorizationScope => authorizationScope.ScopeId)
             .OnDelete(DeleteBehavior.Cascade)
             .IsRequired();
     }

@@ -32,7 +32,7 @@ public class
         // default one.
         builder.ToTable(_tablePrefix + "OpenIdSessions", _squema);
 
-        builder.HasKey(token => token.Id);
+        builder.HasKey(session => session.Id);
 
         // Status leads this index, so session lookups that don't filter on it can't seek on it.
         builder.HasIndex(session => new
@@ -43,11 +43,11 @@ public class
             session.ProviderSessionId
         });
 
-        builder.Property(token => token.ConcurrencyToken).HasMaxLength(256).IsConcurrencyToken();
-        builder.Property(token => token.Id).HasMaxLength(256).IsRequired();
+        builder.Property(session => session.ConcurrencyToken).HasMaxLength(256).IsConcurrencyToken();
+        builder.Property(session => session.Id).HasMaxLength(256).IsRequired();
         // GeoLocation has no key of its own; its fields are stored as columns of the sessions
         // table.
-        builder.ComplexProperty(token => token.GeoLocation, b =>
+        builder.ComplexProperty(session => session.GeoLocation, b =>
         {
             b.Property(geo => geo.IpAddress).HasMaxLength(64);
             b.Property(geo => geo.Country).HasMaxLength(128);
@@ -58,15 +58,15 @@ public class
             b.Property(geo => geo.ZipCode).HasMaxLength(64);
             b.Property(geo => geo.Isp).HasMaxLength(256);
         });
-        builder.Property(token => token.UserAgent);
-        builder.Property(token => token.Status).HasMaxLength(50).HasConversion<string>();
-        builder.Property(token => token.ProviderName).HasMaxLength(128);
-        builder.Property(token => token.ProviderSessionId).HasMaxLength(256);
+        builder.Property(session => session.UserAgent);
+        builder.Property(session => session.Status).HasMaxLength(50).HasConversion<string>();
+        builder.Property(session => session.ProviderName).HasMaxLength(128);
+        builder.Property(session => session.ProviderSessionId).HasMaxLength(256);
 
         // Date column type and conversion depend on the database kind.
-        builder.Property(token => token.CreationDate).IsDateTimeOffset(_tipoBd);
-        builder.Property(token => token.ExpirationDate).IsDateTimeOffset(_tipoBd);
-        builder.Property(token => token.RedemptionDate).IsDateTimeOffset(_tipoBd);
+        builder.Property(session => session.CreationDate).IsDateTimeOffset(_tipoBd);
+        builder.Property(session => session.ExpirationDate).IsDateTimeOffset(_tipoBd);
+        builder.Property(session => session.RedemptionDate).IsDateTimeOffset(_tipoBd);
 
         builder.HasOne(session => session.User)
             .WithMany(u => u.Sessions)
@@ -130,7 +130,7 @@ public class
 
         // Properties round-trips as JSON text in a column sized per database kind; a null
         // dictionary is stored as NULL and read back as null, never as an empty object.
-        builder.Property(authorization => authorization.Properties)
+        builder.Property(token => token.Properties)
             .HasConversion(
                 properties => properties == null ? null : JsonSerializer.Serialize(properties, _jsonSerializerOptions),
                 properties => properties == null
@@ -152,7 +152,7 @@ public class
         // Deleting an application also deletes its tokens.
         builder.HasOne(token => token.Application)
             .WithMany(application => application.Tokens)
-            .HasForeignKey(application => application.ApplicationId)
+            .HasForeignKey(token => token.ApplicationId)
             .OnDelete(DeleteBehavior.Cascade)
             .IsRequired();
         // Tokens with no authorization are allowed; deleting an authorization deletes the tokens
@@ -160,7 +160,7 @@ public class
         builder.HasOne(token => token.Authorization)
             .WithMany(authorization => authorization.Tokens)
             .OnDelete(DeleteBehavior.Cascade)
-            .HasForeignKey(authorization => authorization.AuthorizationId)
+            .HasForeignKey(token => token.AuthorizationId)
             .IsRequired(false);
         // Every token needs a session, and deleting a session deletes its tokens.
         builder.HasOne(token => token.Session)

@@ -782,7 +782,7 @@ public class OpenIdEntityFrameworkCoreSessionStore<TUser> : IOpenIdSessionStore<
             string key = identifier;
 
             session.Application = await BaseDeDatos.Applications
-                .Where(session => session.Id.Equals(key))
+                .Where(application => application.Id.Equals(key))
                 .FirstOrDefaultAsync(cancellationToken) ?? throw new InvalidOperationException(Resources.ID0250);
             // The navigation and the key are set together so they always name the same
             // application.

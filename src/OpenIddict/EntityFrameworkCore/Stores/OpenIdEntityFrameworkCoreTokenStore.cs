@@ -559,7 +559,7 @@ public class OpenIdEntityFrameworkCoreTokenStore<TUser> : IOpenIdTokenStore<Toke
             .AsNoTracking()
             .Include(token => token.Application)
             .Include(token => token.Authorization)
-            .OrderBy(authorization => authorization.Id);
+            .OrderBy(token => token.Id);
 
         // Skip is applied before Take. For example, offset 20 and count 10 return the 21st through
         // 30th tokens by Id, and either value left null means no limit on that side.
