@@ -529,25 +529,25 @@ namespace Dalrazo.Configuraciones
 					tipoEntidad.Name = "Aplicacion";
 					tipoEntidad.Namespace = NAMESPACE;
 					// Agregar EntityType
-					var tipoEntidad2 = opciones.Builder.AddEntityType(typeof(Autorizacion<TUsuario>));
-					tipoEntidad2.Name = "Autorizacion";
-					tipoEntidad2.Namespace = NAMESPACE;
+					var tipoAutorizacion = opciones.Builder.AddEntityType(typeof(Autorizacion<TUsuario>));
+					tipoAutorizacion.Name = "Autorizacion";
+					tipoAutorizacion.Namespace = NAMESPACE;
 					// Agregar EntityType
-					var tipoEntidad3 = opciones.Builder.AddEntityType(typeof(Sesion<TUsuario>));
-					tipoEntidad3.Name = "Sesion";
-					tipoEntidad3.Namespace = NAMESPACE;
+					var tipoSesion = opciones.Builder.AddEntityType(typeof(Sesion<TUsuario>));
+					tipoSesion.Name = "Sesion";
+					tipoSesion.Namespace = NAMESPACE;
 					// Agregar EntityType
-					var tipoEntidad4 = opciones.Builder.AddEntityType(typeof(GeoLocalizacion));
-					tipoEntidad4.Namespace = NAMESPACE;
+					var tipoGeoLocalizacion = opciones.Builder.AddEntityType(typeof(GeoLocalizacion));
+					tipoGeoLocalizacion.Namespace = NAMESPACE;
 					// Agregar EnumType
-					var tipoEntidad5 = opciones.Builder.AddEnumType(typeof(TipoAplicacion));
-					tipoEntidad5.Namespace = NAMESPACE;
+					var enumeradoTipoAplicacion = opciones.Builder.AddEnumType(typeof(TipoAplicacion));
+					enumeradoTipoAplicacion.Namespace = NAMESPACE;
 					// Agregar EnumType
-					var tipoEntidad6 = opciones.Builder.AddEnumType(typeof(TipoCliente));
-					tipoEntidad6.Namespace = NAMESPACE;
+					var enumeradoTipoCliente = opciones.Builder.AddEnumType(typeof(TipoCliente));
+					enumeradoTipoCliente.Namespace = NAMESPACE;
 					// Agregar EnumType
-					var tipoEntidad7 = opciones.Builder.AddEnumType(typeof(Estado));
-					tipoEntidad7.Namespace = NAMESPACE;
+					var enumeradoEstado = opciones.Builder.AddEnumType(typeof(Estado));
+					enumeradoEstado.Namespace = NAMESPACE;
 				}
 			});
 			

@@ -864,16 +864,14 @@ public static class OpenIdExtensions
 				SessionId = sid
 			};
 
-			var status = string.Equals(context.TokenType, OpenIddictConstants.TokenTypeIdentifiers.Private.DeviceCode, StringComparison.Ordinal) ?
+			descriptor.Status = string.Equals(context.TokenType, OpenIddictConstants.TokenTypeIdentifiers.Private.DeviceCode, StringComparison.Ordinal) ?
 				OpenIdConstants.TokenStatuses.Inactive :
 				Modelos.Dominio.OpenIdConstants.TokenStatuses.Valid;
-			descriptor.Status = status;
 
-			var subject = string.Equals(context.TokenType, OpenIddictConstants.TokenTypeIdentifiers.Private.DeviceCode, StringComparison.Ordinal) ||
+			descriptor.Subject = string.Equals(context.TokenType, OpenIddictConstants.TokenTypeIdentifiers.Private.DeviceCode, StringComparison.Ordinal) ||
 				string.Equals(context.TokenType, OpenIddictConstants.TokenTypeIdentifiers.Private.UserCode, StringComparison.Ordinal) ?
 				null :
 				context.Principal.GetClaim(OpenIddictConstants.Claims.Subject)!;
-			descriptor.Subject = subject;
 
 			if (!string.IsNullOrEmpty(context.ClientId))
 			{
@@ -1086,25 +1084,25 @@ public static class OpenIdExtensions
 					OpenIdTokenCache<Token<TUser>>>();
 
 				options.Services.RemoveAll<IOpenIddictApplicationManager>();
-				options.Services.AddScoped<IOpenIddictApplicationManager>(c => c.GetRequiredService<IOpenIdApplicationManager>());
+				options.Services.AddScoped<IOpenIddictApplicationManager>(provider => provider.GetRequiredService<IOpenIdApplicationManager>());
 				options.Services.RemoveAll<IOpenIddictApplicationStore<Application<TUser>>>();
-				options.Services.AddScoped<IOpenIddictApplicationStore<Application<TUser>>>(d => d.GetRequiredService<IOpenIdApplicationStore<Application<TUser>>>());
+				options.Services.AddScoped<IOpenIddictApplicationStore<Application<TUser>>>(provider => provider.GetRequiredService<IOpenIdApplicationStore<Application<TUser>>>());
 				options.Services.RemoveAll<IOpenIddictApplicationCache<Application<TUser>>>();
-				options.Services.AddScoped<IOpenIddictApplicationCache<Application<TUser>>>(o => o.GetRequiredService<IOpenIdApplicationCache<Application<TUser>>>());
+				options.Services.AddScoped<IOpenIddictApplicationCache<Application<TUser>>>(provider => provider.GetRequiredService<IOpenIdApplicationCache<Application<TUser>>>());
 
 				options.Services.RemoveAll<IOpenIddictAuthorizationManager>();
-				options.Services.AddScoped<IOpenIddictAuthorizationManager>(r => r.GetRequiredService<Abstractions.Managers.IOpenIdAuthorizationManager>());
+				options.Services.AddScoped<IOpenIddictAuthorizationManager>(provider => provider.GetRequiredService<Abstractions.Managers.IOpenIdAuthorizationManager>());
 				options.Services.RemoveAll<IOpenIddictAuthorizationStore<Authorization<TUser>>>();
-				options.Services.AddScoped<IOpenIddictAuthorizationStore<Authorization<TUser>>>(s => s.GetRequiredService<IOpenIdAuthorizationStore<Authorization<TUser>>>());
+				options.Services.AddScoped<IOpenIddictAuthorizationStore<Authorization<TUser>>>(provider => provider.GetRequiredService<IOpenIdAuthorizationStore<Authorization<TUser>>>());
 				options.Services.RemoveAll<IOpenIddictAuthorizationCache<Authorization<TUser>>>();
-				options.Services.AddScoped<IOpenIddictAuthorizationCache<Authorization<TUser>>>(t => t.GetRequiredService<IOpenIdAuthorizationCache<Authorization<TUser>>>());
+				options.Services.AddScoped<IOpenIddictAuthorizationCache<Authorization<TUser>>>(provider => provider.GetRequiredService<IOpenIdAuthorizationCache<Authorization<TUser>>>());
 
 				options.Services.RemoveAll<IOpenIddictTokenManager>();
-				options.Services.AddScoped<IOpenIddictTokenManager>(v => v.GetRequiredService<IOpenIdTokenManager>());
+				options.Services.AddScoped<IOpenIddictTokenManager>(provider => provider.GetRequiredService<IOpenIdTokenManager>());
 				options.Services.RemoveAll<IOpenIddictTokenStore<Token<TUser>>>();
-				options.Services.AddScoped<IOpenIddictTokenStore<Token<TUser>>>(@as => @as.GetRequiredService<IOpenIdTokenStore<Token<TUser>>>());
+				options.Services.AddScoped<IOpenIddictTokenStore<Token<TUser>>>(provider => provider.GetRequiredService<IOpenIdTokenStore<Token<TUser>>>());
 				options.Services.RemoveAll<IOpenIddictTokenCache<Token<TUser>>>();
-				options.Services.AddScoped<IOpenIddictTokenCache<Token<TUser>>>(by => by.GetRequiredService<IOpenIdTokenCache<Token<TUser>>>());
+				options.Services.AddScoped<IOpenIddictTokenCache<Token<TUser>>>(provider => provider.GetRequiredService<IOpenIdTokenCache<Token<TUser>>>());
 
 				options.Services.RemoveAll<IOpenIddictScopeManager>();
 				options.Services.AddScoped<IOpenIddictScopeManager,
