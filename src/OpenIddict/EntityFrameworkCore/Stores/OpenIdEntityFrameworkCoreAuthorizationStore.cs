@@ -354,7 +354,7 @@ public class OpenIdEntityFrameworkCoreAuthorizationStore<TUser>
       // A default ValueTask of a nullable type completes with null, which is returned when no
       // creation date is set.
       return authorization.CreationDate == null
-         ? ((ValueTask<DateTimeOffset?>)new ValueTask<DateTimeOffset?>())
+         ? new ValueTask<DateTimeOffset?>()
          : new ValueTask<DateTimeOffset?>(authorization.CreationDate);
    }
 
