@@ -1,6 +1,7 @@
 using Dalrazo.Mvc.Extensiones;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
+using Dalrazo.Identity.Autorizacion;
 using Dalrazo.OData.Atributos;
 using Dalrazo.OpenId.Modelos.Dtos;
 using Microsoft.AspNetCore.OData.Query;
@@ -41,6 +42,7 @@ public class AplicacionesController : ControllerBase
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
     [HttpGet("aplicaciones", Name = "GetAplicaciones")]
+    [Permiso("oidc.aplicaciones.view")]
     [FiltrosOData]
     [ODataAttributeRouting]
     [ProducesResponseType(200)]
@@ -62,6 +64,7 @@ public class AplicacionesController : ControllerBase
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
     [HttpGet("aplicaciones/{id}", Name = "GetAplicacion")]
+    [Permiso("oidc.aplicaciones.view")]
     [FiltrosOData(Permitidos = AllowedQueryOptions.Expand | AllowedQueryOptions.Select)]
     [ODataAttributeRouting]
     [ProducesResponseType(200)]
@@ -83,6 +86,7 @@ public class AplicacionesController : ControllerBase
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
     [HttpPost("aplicaciones", Name = "PostAplicacion")]
+    [Permiso("oidc.aplicaciones.create")]
     [FiltrosOData(Permitidos = AllowedQueryOptions.Expand | AllowedQueryOptions.Select)]
     [ODataAttributeRouting]
     [ProducesResponseType(201)]
@@ -110,6 +114,7 @@ public class AplicacionesController : ControllerBase
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
     [HttpPut("aplicaciones/{id}", Name = "PutAplicacion")]
+    [Permiso("oidc.aplicaciones.edit")]
     [FiltrosOData(Permitidos = AllowedQueryOptions.Expand | AllowedQueryOptions.Select)]
     [ODataAttributeRouting]
     [ProducesResponseType(200)]
@@ -134,6 +139,7 @@ public class AplicacionesController : ControllerBase
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
     [HttpDelete("aplicaciones/{id}", Name = "DeleteAplicacion")]
+    [Permiso("oidc.aplicaciones.delete")]
     [ODataAttributeRouting]
     [ProducesResponseType(204)]
     [SwaggerOperation("Borrado de aplicación", description: "Elimina la aplicación cliente autorizada")]

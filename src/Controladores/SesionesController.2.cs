@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Query;
 using Microsoft.AspNetCore.OData.Routing.Attributes;
+using Dalrazo.Identity.Autorizacion;
 using Dalrazo.Mvc.Extensiones;
 using Dalrazo.OData.Atributos;
 using Dalrazo.OpenId.CasosDeUso;
@@ -37,6 +38,7 @@ public class SesionesController : ControllerBase
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
     [HttpGet("sesiones", Name = "GetSessions")]
+    [Permiso("oidc.sesiones.view")]
     [FiltrosOData]
     [ODataAttributeRouting]
     [ProducesResponseType(200)]
@@ -58,6 +60,7 @@ public class SesionesController : ControllerBase
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
     [HttpGet("sesiones/{id}", Name = "GetSession")]
+    [Permiso("oidc.sesiones.view")]
     [FiltrosOData(Permitidos = AllowedQueryOptions.Expand | AllowedQueryOptions.Select)]
     [ODataAttributeRouting]
     [ProducesResponseType(200)]
@@ -78,13 +81,14 @@ public class SesionesController : ControllerBase
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
     [HttpDelete("sesiones/{id}", Name = "DeleteSession")]
+    [Permiso("oidc.sesiones.delete")]
     [ODataAttributeRouting]
     [ProducesResponseType(204)]
     [SwaggerOperation("Borrado de sesión", description: "Elimina la sesión")]
     public async Task<ActionResult> DeleteSession([FromRoute] string id, CancellationToken cancellationToken)
     {
-        // This route and "yo/sesiones/{id}" both take a raw id. Both are covered only by the
-        // class-level [Authorize], with no role stated in this file.
+        // This route and "yo/sesiones/{id}" both take a raw id. This one also asks for the
+        // "oidc.sesiones.delete" permission; the other is left to its own use case method.
         await _sessionUseCases.DeleteSesionAsync(id, cancellationToken);
 
         // 204 carries no body, matching the absence of query options on this action.
