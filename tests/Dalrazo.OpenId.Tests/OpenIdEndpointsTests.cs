@@ -69,6 +69,13 @@ public class OpenIdEndpointsTests : IClassFixture<EjemploFactory>
 	{
 		var configuracion = JsonDocument.Parse(await _cliente.GetStringAsync("/.well-known/openid-configuration")).RootElement;
 		Assert.EndsWith("/oidc/token", configuracion.GetProperty("token_endpoint").GetString());
+		// Quien no es un proxy conocido no cambia las direcciones publicadas con X-Forwarded-*.
+		using (var reenviada = new HttpRequestMessage(HttpMethod.Get, "/.well-known/openid-configuration"))
+		{
+			reenviada.Headers.Add("X-Forwarded-Prefix", "otra");
+			var respuesta = JsonDocument.Parse(await (await _cliente.SendAsync(reenviada)).Content.ReadAsStringAsync()).RootElement;
+			Assert.Equal(configuracion.GetProperty("token_endpoint").GetString(), respuesta.GetProperty("token_endpoint").GetString());
+		}
 		var jwks = JsonDocument.Parse(await _cliente.GetStringAsync("/.well-known/jwks")).RootElement;
 		Assert.NotEmpty(jwks.GetProperty("keys").EnumerateArray());
 	}

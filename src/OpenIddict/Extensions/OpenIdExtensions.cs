@@ -261,7 +261,11 @@ public static class OpenIdExtensions
 			var request = context.Transaction.GetHttpRequest();
 			var prefix = string.Empty;
 
-			if (request is not null && request.Headers.TryGetValue("X-Forwarded-Prefix", out var prefixes))
+			// The X-Forwarded-* headers are only honoured when the request comes from a known proxy
+			// (ForwardedHeadersOptions.KnownProxies/KnownIPNetworks); any other caller's are ignored.
+			var proxy = request is not null && IsKnownProxy(request.HttpContext);
+
+			if (request is not null && proxy && request.Headers.TryGetValue("X-Forwarded-Prefix", out var prefixes))
 			{
 				prefix = string.Join("", prefixes.Select(v =>
 				{
@@ -274,8 +278,8 @@ public static class OpenIdExtensions
 			}
 
 			var baseUri = context.BaseUri;
-			var scheme = request is not null && request.Headers.TryGetValue("X-Forwarded-Proto", out var scheme2) ? scheme2.First() : (request?.Scheme ?? "https");
-			var port = request is not null && request.Headers.TryGetValue("X-Forwarded-Port", out var port2) ? Convert.ToInt32(port2.First()) : (baseUri?.Port ?? (scheme == "http" ? 80 : 443));
+			var scheme = request is not null && proxy && request.Headers.TryGetValue("X-Forwarded-Proto", out var scheme2) ? scheme2.First() : (request?.Scheme ?? "https");
+			var port = request is not null && proxy && request.Headers.TryGetValue("X-Forwarded-Port", out var port2) ? Convert.ToInt32(port2.First()) : (baseUri?.Port ?? (scheme == "http" ? 80 : 443));
 
 			if (baseUri is not null)
 			{
@@ -330,6 +334,16 @@ public static class OpenIdExtensions
 				context.Options.UserInfoEndpointUris.FirstOrDefault(), prefix));
 
 			return ValueTask.CompletedTask;
+		}
+
+		private static bool IsKnownProxy(HttpContext httpContext)
+		{
+			var address = httpContext.Connection.RemoteIpAddress;
+			if (address is null) { return false; }
+			if (address.IsIPv4MappedToIPv6) { address = address.MapToIPv4(); }
+
+			var options = httpContext.RequestServices.GetRequiredService<IOptions<ForwardedHeadersOptions>>().Value;
+			return options.KnownProxies.Contains(address) || options.KnownIPNetworks.Any(network => network.Contains(address));
 		}
 
 		private Uri PrependPrefix(Uri uri, string prefix)
