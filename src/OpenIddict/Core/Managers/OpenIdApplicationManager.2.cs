@@ -115,5 +115,11 @@ namespace Dalrazo.OpenId.OpenIddict.Core.Managers
 
         ValueTask<ImmutableArray<string>> IOpenIdApplicationManager.GetBackchannelLogoutUrisAsync(object application, CancellationToken cancellationToken)
             => GetBackchannelLogoutUrisAsync((TApplication)application, cancellationToken);
+
+        IAsyncEnumerable<object> IOpenIdApplicationManager.FindBySubjectAsync(string subject, CancellationToken cancellationToken)
+            => Store.FindBySubjectAsync(subject, cancellationToken);
+
+        ValueTask<string?> IOpenIdApplicationManager.GetSubjectAsync(object application, CancellationToken cancellationToken)
+            => Store.GetSubjectAsync((TApplication)application, cancellationToken);
     }
 }
